@@ -5,7 +5,7 @@ using System.Text;
 using System.Threading;
 using System.IO.Ports;
 using JALNELIO.Utility;
-using static CAN_Bootloader;
+using static JALNELIO.API.CAN_Bootloader;
 using System.Net.Sockets;
 using System.Net;
 
@@ -541,7 +541,7 @@ namespace JALNELIO.API
                                 break;
                         }
                         // Only the failure path logs. The success returns stay silent.
-                        MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "WaitActionDone Err:" + strDevice);
+                        Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "WaitActionDone Err:" + strDevice);
                         return strDevice;
                     }
                     return "";
@@ -551,7 +551,7 @@ namespace JALNELIO.API
                 Thread.Sleep(5);
             }
             
-            MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "WaitActionDone Err:time out");
+            Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "WaitActionDone Err:time out");
             return e_MotorErrorCode.ERRCODE_TIMEOUT.ToString();
         }
         /// <summary>
@@ -758,7 +758,7 @@ namespace JALNELIO.API
                 // left and returns it unchanged, unless the device text contains braces, in which
                 // case it throws FormatException.
                 result = string.Format(string.Format("初始化X{0}失败！[{1}]", nodeID, result));
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -833,7 +833,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format(string.Format("初始化Y{0}失败！[{1}]", nodeID, result));
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -894,7 +894,7 @@ namespace JALNELIO.API
                     // returned.
                     SendCommand((uint)nodeID, eCANSUBCMD.CAN_SUBCMD_STOP, true);
                     result = string.Format(string.Format("执行命令失败ID={0}！[{1}]", sopaID, result));
-                    MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                    Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                     return result;
                 }
                 // Example with the default PerMMZ 0.095249996: a max depth of 100 mm gives 100 /
@@ -942,7 +942,7 @@ namespace JALNELIO.API
                 {
                     SendCommand((uint)nodeID, eCANSUBCMD.CAN_SUBCMD_STOP, true);
                     result = string.Format(string.Format("执行命令失败ID={0}！[{1}]", sopaID, result));
-                    MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                    Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                     return result;
                 }
                 result = SendCommandStrings(nodeID, string.Format("s{0}A{1}F1s{2}A{3}F0E", speed, start, liqSpeed, max));
@@ -1958,7 +1958,7 @@ namespace JALNELIO.API
         public void RegisteDeviceType(int nodeID, DeviceTypeEnum deviceType)
         {
             deviceTypes[nodeID] = deviceType;
-            MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, string.Format("RegisteDeviceType:{0}", deviceType));
+            Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, string.Format("RegisteDeviceType:{0}", deviceType));
         }
         public void DeregisteDeviceType()
         {

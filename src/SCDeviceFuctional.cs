@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using JALNELIO.Utility;
-using static CAN_Bootloader;
+using static JALNELIO.API.CAN_Bootloader;
 namespace JALNELIO.API
 {
     public partial class SCDevice
@@ -87,7 +87,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("InitScanMotor {0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -117,7 +117,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("InitPlungerPump {0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -134,7 +134,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("InitPeriPump {0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -155,21 +155,21 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("打开电源Centrifuge{0}:{1}失败！[{2}]", nodeID, io, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             result = WaitActionDone(nodeID, 5000);
             if (result != "")
             {
                 result = string.Format("打开电源Centrifuge{0}:{1}失败！[{2}]", nodeID, io, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             result = SendCommandStrings(nodeID, string.Format("b{0}c{1}a{2}d0H1000E", speedStart, speedStart, acceleration));
             if (result != "")
             {
                 result = string.Format("初始化Centrifuge{0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -242,7 +242,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("IOControl:{0}:{1}失败！[{2}]", nodeID, outNo, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -302,7 +302,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("设置振荡器占空比{0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";
@@ -330,7 +330,7 @@ namespace JALNELIO.API
             if (result != "")
             {
                 result = string.Format("LiqDet:{0}失败！[{1}]", nodeID, result);
-                MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
+                Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, result);
                 return result;
             }
             return "";

@@ -1,5 +1,5 @@
 using System.Threading;
-using static CAN_Bootloader;
+using static JALNELIO.API.CAN_Bootloader;
 using JALNELIO.Utility;
 using System.Net.Sockets;
 using System.Collections.Generic;
@@ -29,11 +29,11 @@ namespace JALNELIO.API
                 if (bACKGotWithID.ContainsKey(nodeID) && bACKGotWithID[nodeID] > 0)
                 {
                     cmd = bACKGotWithID[nodeID];
-                    MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Got ACK");
+                    Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Got ACK");
                     break;
                 }
             }
-            if (cmd == 0) MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "ACK time out");
+            if (cmd == 0) Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "ACK time out");
             return cmd;
         }
 
@@ -49,10 +49,10 @@ namespace JALNELIO.API
                 {
                     // The message is copied to bytes because the lambda's captured variable
                     // changes. Each thread gets its own copy.
-                    array = Utility.Common.StructToBytes(msg);
+                    array = Utility.StructToBytes(msg);
                     var thr = new Thread(delegate (object obj)
                     {
-                        var canMsg = Utility.Common.BytesToStruct<CAN_msg>((byte[])obj, 0);
+                        var canMsg = Utility.BytesToStruct<CAN_msg>((byte[])obj, 0);
                         this.ParseCanMsg(canMsg);
                     });
                     thr.IsBackground = true;
@@ -98,7 +98,7 @@ namespace JALNELIO.API
                     SOCA_RxBufferList.Add((int)msg.id, SOCA_RxBuffer);
                     RxWriteIndexList.Add((int)msg.id, RxWriteIndex);
                 }
-                byte[] data = Utility.Common.StructToBytes(msg);
+                byte[] data = Utility.StructToBytes(msg);
                 foreach (byte b in data)
                 {
                     // The buffer holds 1024 bytes. The write index must be reset inside
@@ -132,7 +132,7 @@ namespace JALNELIO.API
                             {
                                 bActionDone[nodeID] = false;
                             }
-                            MessageService.WriteLogToFile(nodeID,MessageService.LOGLEVEL.DEBUG, "Got ACK");
+                            Utility.WriteLogToFile(nodeID,MessageService.LOGLEVEL.DEBUG, "Got ACK");
                         }
                         else if (msg.len == 2)
                         {
@@ -140,7 +140,7 @@ namespace JALNELIO.API
                             {
                                 bActionDone[nodeID] = true;
                             }
-                            MessageService.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Action done");
+                            Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Action done");
                             lock (iErrCode)
                             {
                                 // The low 4 bits of the first data byte carry the error code.
@@ -270,14 +270,14 @@ namespace JALNELIO.API
             thr.Start(pack);
 
             var data = new byte[sizeof(CAN_msg)];
-            data = Common.StructToBytes(pack);
+            data = Utility.StructToBytes(pack);
             builder.Clear();
             foreach (var item in data)
             {
                 builder.Append((item.ToString("X2") + " "));
             }
             CanMessageIDInfo canMessageIDInfo = ParseCanMsgID((int)pack.id);
-            MessageService.WriteLogToFile(canMessageIDInfo.NodeID, MessageService.LOGLEVEL.DEBUG, string.Format("R:{0}", builder.ToString()));
+            Utility.WriteLogToFile(canMessageIDInfo.NodeID, MessageService.LOGLEVEL.DEBUG, string.Format("R:{0}", builder.ToString()));
         }
         /// <summary>
         /// 报文收到触发RecvPackage事件

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Utility;
+using JALNELIO.Utility;
 
 
 namespace JALNELIO.API
@@ -885,7 +885,7 @@ namespace JALNELIO.API
                         }
                     }
                 }
-                Utility.MessageService.WriteLogToFile(Utility.MessageService.LOGLEVEL.ERROR, str);
+                MessageService.WriteLogToFile(MessageService.LOGLEVEL.ERROR, str);
                 return str;
             }
         }

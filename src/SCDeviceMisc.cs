@@ -1,6 +1,6 @@
 using System;
 using JALNELIO.Utility;
-using static CAN_Bootloader;
+using static JALNELIO.API.CAN_Bootloader;
 namespace JALNELIO.API
 {
     public partial class SCDevice

@@ -788,7 +788,7 @@ namespace JALNELIO.API
             try
             {
                 byte[] NetBuffer = new byte[sizeof(CAN_Bootloader.CAN_msg)];
-                NetBuffer = Common.StructToBytes(TxMessage);
+                NetBuffer = Utility.StructToBytes(TxMessage);
                 StringBuilder sb = new StringBuilder();
                 foreach (var item in NetBuffer)
                 {
@@ -804,7 +804,14 @@ namespace JALNELIO.API
             // Sends one frame at a time across threads; the Mutex is process-local, and the log
             // step above runs outside it.
             muxSendCan.WaitOne();
-            CAN_Bootloader.SendCANMessage(&TxMessage, 1000);
+            if (ConnectType == e_ConnectType.CONN_TCP)
+            {
+                tcpCan.SendMsg(0, CanTCP.ToCanObj(TxMessage));
+            }
+            else
+            {
+                CAN_Bootloader.SendCANMessage(&TxMessage, 1000);
+            }
             muxSendCan.ReleaseMutex();
         }
 
@@ -828,7 +835,7 @@ namespace JALNELIO.API
             try
             {
                 byte[] NetBuffer = new byte[sizeof(CAN_Bootloader.CAN_msg)];
-                NetBuffer = Common.StructToBytes(msg);
+                NetBuffer = Utility.StructToBytes(msg);
                 StringBuilder sb = new StringBuilder();
                 foreach(var item in NetBuffer)
                 {

@@ -533,6 +533,20 @@ namespace JALNELIO.API
         }
 
         /// <summary>
+        /// Inverse of StructToBytes: reads one marshalled image of T starting at offset, so bytes
+        /// must hold at least Marshal.SizeOf(T) bytes from there.
+        /// </summary>
+        internal static T BytesToStruct<T>(Byte[] bytes, int offset)
+        {
+            int size = Marshal.SizeOf(typeof(T));
+            IntPtr ptr = Marshal.AllocHGlobal(size);
+            Marshal.Copy(bytes, offset, ptr, size);
+            T structObj = Marshal.PtrToStructure<T>(ptr);
+            Marshal.FreeHGlobal(ptr);
+            return structObj;
+        }
+
+        /// <summary>
         /// Both dictionaries are keyed the same way, and dataLen gives how many bytes of the
         /// matching uData entry are valid. Being a struct, a default instance has both dictionaries
         /// null.
