@@ -137,6 +137,11 @@ namespace Instrument
             }
         }
 
+        void Ran(int nodeID, string text)
+        {
+            lock (Commands) Commands.Add(nodeID + ":" + text);
+        }
+
         /// <summary>For tests: the node's next completion carries this error code.</summary>
         public void FailNext(int nodeID, int errCode) => this[nodeID].NextError = errCode;
 
@@ -238,7 +243,7 @@ namespace Instrument
             uint answerID = (uint)(nodeID << 3);
             if (exe && node.Pending == "" && data.Length == 1 && data[0] != 'E')
             {
-                Commands.Add(nodeID + ":" + (char)data[0]);
+                Ran(nodeID, ((char)data[0]).ToString());
                 Send(stream, answerID | 2, new byte[] { 0x06 });
                 if (data[0] == 'V') Send(stream, answerID, Concat((byte)'V', Encoding.ASCII.GetBytes(Version)));
                 else if (data[0] == 'I') Send(stream, answerID, Concat(0x49, BitConverter.GetBytes(node.Outputs)));
@@ -249,7 +254,7 @@ namespace Instrument
             if (!exe && !node.Pending.EndsWith("E")) return;
             string text = node.Pending;
             node.Pending = "";
-            Commands.Add(nodeID + ":" + text);
+            Ran(nodeID, text);
             Send(stream, answerID | 2, new byte[] { 0x06 });
             string answer = node.Run(text);
             int err = node.TakeError();
@@ -270,7 +275,7 @@ namespace Instrument
             if (text.Count < 2 || text[text.Count - 1] != 0x03) return;
             string cmd = Encoding.ASCII.GetString(text.ToArray(), 1, text.Count - 2);
             text.Clear();
-            Commands.Add(nodeID + ":" + cmd);
+            Ran(nodeID, cmd);
             string[] parts = cmd.Replace("(", "").Replace(")", "").Split('/');
             byte source = (byte)(cmd.Contains("(") || parts.Length < 2 ? 0x33 : 0x30 + parts[parts.Length - 1][0] - '0');
             SendSoca(stream, nodeID, source, 0x40, new byte[0]);
@@ -320,7 +325,7 @@ namespace Instrument
             if (node.Pending == "" || node.Pending.Length - 1 < node.Pending[0]) return;
             string text = node.Pending.Substring(1);
             node.Pending = "";
-            Commands.Add(nodeID + ":" + text);
+            Ran(nodeID, text);
             uint answerID = (uint)(0x500 | nodeID << 3 | 1);
             Send(stream, answerID, new byte[0]);
             Send(stream, answerID, new byte[] { (byte)(0x40 | node.TakeError()), 0 });
@@ -382,7 +387,7 @@ namespace Instrument
         void HandleRs485(int nodeID, string text)
         {
             Node node = this[nodeID];
-            Commands.Add(nodeID + ":" + text);
+            Ran(nodeID, text);
             WritePty(nodeID, 0x40, "");
             string answer = text == "V" ? Version : node.Run(text);
             WritePty(nodeID, (byte)(0x60 + node.TakeError()), answer ?? "");
