@@ -40,7 +40,9 @@ namespace JALNELIO.API
         }
 
         /// <summary>
-        /// 下发单个子命令，成功返回应答的节点ID（不等待时为下发的节点ID）
+        /// 下发单个子命令，成功返回应答的节点ID（不等待时为下发的节点ID）。
+        /// A stop ends the action that is running, so it keeps that action's done flag and error
+        /// code (WaitActionDoneByMult reports the error after stopping the group).
         /// </summary>
         /// <param name="nodeID"></param>
         /// <param name="subCmd"></param>
@@ -48,7 +50,7 @@ namespace JALNELIO.API
         /// <returns></returns>
         private unsafe string SendCommand(uint nodeID, eCANSUBCMD subCmd, bool ifWaitAck)
         {
-            ResetActionDone((int)nodeID);
+            if (subCmd != eCANSUBCMD.CAN_SUBCMD_STOP) ResetActionDone((int)nodeID);
             CAN_msg msg = new CAN_msg();
             msg.id = (uint)GenerateCanMsgID(new CanMessageIDInfo() { ProtocolType = ProtocolTypeEnum.Device, NodeID = (int)nodeID, FrameType = (int)eFRAMETYPE.FRAMETYPE_EXE });
             msg.Data[0] = (byte)subCmd;

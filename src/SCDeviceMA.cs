@@ -45,6 +45,14 @@ namespace JALNELIO.API
                 ResetID();
             }
         }
+        /// <summary>
+        /// Builds the ID lists from the default first IDs, so the group waits cover every channel
+        /// before any setter has run.
+        /// </summary>
+        public SCDeviceMA()
+        {
+            ResetID();
+        }
         private void ResetID()
         {
             // Any value other than M4 is treated as 8 channels. The last IDs follow consecutively

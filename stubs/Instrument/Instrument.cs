@@ -151,6 +151,8 @@ namespace Instrument
         /// <summary>For tests: a frame of a node's own (heartbeat, sensor data, a pump announcing itself).</summary>
         public void SendFrame(uint id, params byte[] data)
         {
+            // A link that has just connected may not be accepted yet.
+            for (int i = 0; i < 100 && clients.Count == 0; i++) Thread.Sleep(10);
             NetworkStream[] all;
             lock (clients) all = clients.ToArray();
             foreach (var client in all) Send(client, id, data);

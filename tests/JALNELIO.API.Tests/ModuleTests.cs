@@ -121,7 +121,7 @@ namespace JALNELIO.API.Tests
                 Assert.Equal("", device.MoveX(motor, 5f) + device.WaitActionDone(motor));
 
                 // Node 3 is a SOCA module on the instrument: it does not answer the device protocol.
-                Assert.Equal("", device.Stop(silent));
+                Assert.Equal("", device.SetPWMOut(silent, 1, 50));
                 Assert.Equal(e_MotorErrorCode.ERRCODE_TIMEOUT.ToString(), device.WaitActionDone(silent, 100));
                 Assert.Equal("3:time out,", device.WaitActionDone(new List<int> { silent, motor }, 100));
 
