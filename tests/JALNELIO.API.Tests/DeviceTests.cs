@@ -61,6 +61,14 @@ namespace JALNELIO.API.Tests
                 Assert.Equal(95.25f, device.GetZ(9), 2);
                 Assert.Equal("", device.MoveStep(9, 300, 1000, true) + device.WaitActionDone(9));
                 Assert.Equal(1300, device.GetPosValue(9));
+                Assert.Equal("", device.MoveZWithMoment(9, 19.05f) + device.WaitActionDone(9) + device.MoveZWithSyncEncoder(9, 9.525f) + device.WaitActionDone(9));
+                Assert.Equal(100, device.GetDecoderValue(9));
+                Assert.Equal("", device.InitDevice(14, encoderZeroing: true) + device.InitDevice(14, zeroingType: 2) + device.WaitActionDone(14));
+                Assert.Equal("", device.Move(14, 40f) + device.Move(14, -15f, ifRelativeDistance: true) + device.WaitActionDone(14));
+                Assert.Equal(25f, device.GetPos(14));
+                Assert.Equal("", device.InitScanMotor(15) + device.MoveScanMotor(15, 5.9f) + device.WaitActionDone(15));
+                Assert.Equal(5.9f, device.GetScanMotor(15), 2);
+                Assert.Equal(45f, device.GetX(15), 2);
                 Assert.Equal("", device.Stop(9));
                 Assert.Equal("", device.Stop(new List<int> { 9, 10 }));
                 Assert.Equal("", device.WaitActionDone(new List<int> { 9, 10 }));
@@ -107,6 +115,10 @@ namespace JALNELIO.API.Tests
                 instrument.FailNext(z, (int)e_MotorErrorCode.ERRCODE_LIQ_DET);
                 Assert.Equal("", device.LiqDet(z, 100f, 10f, 5f, 80f, 5, 0, sopa));
                 Assert.Equal("", device.WaitActionDone(new List<int> { sopa, z }));
+                Assert.Equal("", device.LiqDetByStep(z, 1000, 100, 50, 800, 5, 0, sopa) + device.WaitActionDone(z));
+                Assert.Equal(800, device.GetPosValue(z));
+                instrument.FailNext(sopa, (int)e_ADPSOCONErrorCode.ERRCODE_LIQDET_FAILED);
+                Assert.Equal(e_MotorErrorCode.ERRCODE_INVALID_ID.ToString(), device.SOPALiqDet(sopa, bWait: true));
 
                 Assert.True(device.CheckTipIsMounted(sopa));
                 Assert.Equal("", device.DropDiti(sopa) + device.WaitActionDone(sopa));
