@@ -15,7 +15,7 @@ namespace JALNELIO.API.Tests
     public class DeviceTests
     {
         [Fact]
-        public void UsbLinkCarriesCommandsAndRaisesRecvPackage()
+        public void UsbLinkMovesAnAxisAndRaisesRecvPackage()
         {
             var (instrument, device) = Rig.Usb();
             using (instrument)
@@ -23,9 +23,10 @@ namespace JALNELIO.API.Tests
             {
                 var frames = new List<CAN_Bootloader.CAN_msg>();
                 device.RecvPackage += (sender, msg) => { lock (frames) frames.Add(msg); };
-                Assert.Equal("", device.InitZ(7));
-                Assert.Equal("", device.WaitActionDone(7));
-                Assert.True(Rig.Within(() => { lock (frames) return frames.Count >= 2; }));
+                Assert.Equal("", device.InitX(7) + device.WaitActionDone(7));
+                Assert.Equal("", device.MoveX(7, 45f) + device.WaitActionDone(7));
+                Assert.Equal(45f, device.GetXPos(7), 2);
+                Assert.True(Rig.Within(() => { lock (frames) return frames.Count >= 6; }));
                 Assert.Equal(0, device.SetCANBaudrate(500000));
                 Assert.Equal(500000u, device.GetCANBaudrate());
                 Assert.False(device.RestartEthernetAdapter());

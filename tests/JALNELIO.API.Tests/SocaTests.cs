@@ -97,7 +97,9 @@ namespace JALNELIO.API.Tests
             Assert.Equal(1.5, xy.GetADPCalRatio(3));
             Assert.Equal("", xy.MoveZWithSyncEncoder(3, 40) + xy.WaitActionDone(3) + xy.LiqDetWithMoment(3, 5, 80) + xy.WaitActionDone(3));
             Assert.Equal("", xy.AspirateWithMoment(3, 10, ifFollowup: true) + xy.WaitActionDone(3) + xy.ADPReset(3) + xy.WaitActionDone(3));
-            Assert.True(xy.EnableTrackY(8, true) && xy.EnableTrackZ(3, true) && xy.CheckTipIsMounted(3));
+            Assert.True(xy.EnableTrackY(8, true) && xy.EnableTrackZ(3, true));
+            Assert.Equal("", xy.WaitActionDone(new List<int> { 3, 8 }));
+            Assert.True(xy.CheckTipIsMounted(3));
             Assert.Equal("", xy.SetADPCalOffset(3, -0.5) + xy.SetADPEmptyThr(3, 31) + xy.SetADPFoamThr(3, 32));
             Assert.Equal("-0.5,31,32", string.Join(",", xy.GetADPCalOffset(3), xy.GetADPEmptyThr(3), xy.GetADPFoamThr(3)));
             xy.SetMaxTripZ(3, 20);
@@ -108,6 +110,7 @@ namespace JALNELIO.API.Tests
             Assert.Equal(400, xy.GetY(8), 1);
             Assert.Equal("", xy.StopY(8));
             Assert.Equal(e_SOCAErrCode.SOCA_Command_OK.ToString(), xy.StopZ(3));
+            Assert.Equal("", xy.WaitActionDone(new List<int> { 3, 8 }));
             Assert.Equal(3, xy.CheckNode(3));
 
             instrument.FailNext(3, (int)e_SOCAErrCode.SOCA_Parameter_Wrong);
