@@ -136,16 +136,16 @@ namespace JALNELIO.API
                         }
                         else if (msg.len == 2)
                         {
-                            lock (bActionDone)
-                            {
-                                bActionDone[nodeID] = true;
-                            }
-                            Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Action done");
                             lock (iErrCode)
                             {
                                 // The low 4 bits of the first data byte carry the error code.
                                 iErrCode[nodeID] = (msg.Data[0] & 0x0F);
                             }
+                            lock (bActionDone)
+                            {
+                                bActionDone[nodeID] = true;
+                            }
+                            Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Action done");
                         }
                         break;
                     case e_TECANFrameType.TECANFT_Common:

@@ -64,10 +64,10 @@ namespace JALNELIO.API.Tests
                 Assert.Equal(1300, device.GetPosValue(9));
                 Assert.Equal("", device.MoveZWithMoment(9, 19.05f) + device.WaitActionDone(9) + device.MoveZWithSyncEncoder(9, 9.525f) + device.WaitActionDone(9));
                 Assert.Equal(100, device.GetDecoderValue(9));
-                Assert.Equal("", device.InitDevice(14, encoderZeroing: true) + device.InitDevice(14, zeroingType: 2) + device.WaitActionDone(14));
-                Assert.Equal("", device.Move(14, 40f) + device.Move(14, -15f, ifRelativeDistance: true) + device.WaitActionDone(14));
+                Assert.Equal("", device.InitDevice(14, encoderZeroing: true) + device.WaitActionDone(14) + device.InitDevice(14, zeroingType: 2) + device.WaitActionDone(14));
+                Assert.Equal("", device.Move(14, 40f) + device.WaitActionDone(14) + device.Move(14, -15f, ifRelativeDistance: true) + device.WaitActionDone(14));
                 Assert.Equal(25f, device.GetPos(14));
-                Assert.Equal("", device.InitScanMotor(15) + device.MoveScanMotor(15, 5.9f) + device.WaitActionDone(15));
+                Assert.Equal("", device.InitScanMotor(15) + device.WaitActionDone(15) + device.MoveScanMotor(15, 5.9f) + device.WaitActionDone(15));
                 Assert.Equal(5.9f, device.GetScanMotor(15), 2);
                 Assert.Equal(45f, device.GetX(15), 2);
                 Assert.Equal("", device.Stop(9));

@@ -26,7 +26,7 @@ namespace JALNELIO.API.Tests
                 Assert.Equal("", device.AspirateByPlungerPump(pump, 10f, 500f) + device.WaitActionDone(pump));
                 Assert.Equal("s500R83E", instrument.Sent(pump).Last());
                 Assert.Equal("", device.DispenseByPlungerPump(pump, 500f) + device.WaitActionDone(pump));
-                Assert.Equal("", device.InitPeriPump(peri) + device.MovePeristalticPump(peri, 200f) + device.WaitActionDone(peri));
+                Assert.Equal("", device.InitPeriPump(peri) + device.WaitActionDone(peri) + device.MovePeristalticPump(peri, 200f) + device.WaitActionDone(peri));
                 Assert.Equal("", device.InitCentrifuge(centrifuge, 2) + device.WaitActionDone(centrifuge));
                 Assert.Equal("", device.MoveCentrifuge(centrifuge, 4000) + device.WaitActionDone(centrifuge));
                 Assert.Equal(4000f, device.GetCentrifuge(centrifuge));
@@ -41,7 +41,8 @@ namespace JALNELIO.API.Tests
                 Assert.Equal(e_ClampErrorCode.ERRCODE_RELEASE_FAILED.ToString(), device.ClampingByLA(claw, 0, 500, 30000, false) + device.WaitActionDone(claw));
                 Assert.Equal("", device.Clamping(claw, 30f, 100f) + device.WaitActionDone(claw));
 
-                Assert.Equal("", device.SetPWMOut(board, 1, 150) + device.SetPWMOut(board, 2, 40, 1000, true) + device.SetOscillatorDutyCycle(board, 60) + device.WaitActionDone(board));
+                Assert.Equal("", device.SetPWMOut(board, 1, 150) + device.WaitActionDone(board) + device.SetPWMOut(board, 2, 40, 1000, true) + device.WaitActionDone(board));
+                Assert.Equal("", device.SetOscillatorDutyCycle(board, 60) + device.WaitActionDone(board));
                 Assert.Equal(new[] { "M1Z100E", "M2=1000Z40E", "Z60E" }, instrument.Sent(board));
                 Assert.Equal("", device.LiqDetBySteelNeedle(board, 100f, 10f, 5f, 80f) + device.WaitActionDone(board));
                 Assert.Equal(Instrument.Instrument.Version, device.GetVersion(board));

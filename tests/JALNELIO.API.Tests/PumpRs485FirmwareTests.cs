@@ -24,8 +24,8 @@ namespace JALNELIO.API.Tests
                 Assert.Equal("", device.InitSyringePump(pump) + device.WaitActionDone(pump));
                 Assert.Equal("", device.AspirateBySyringePump(pump, 100f) + device.WaitActionDone(pump));
                 Assert.Equal("", device.AspirateBySyringePumpIn(pump, 50f, SCDevice.e_PUMPSpeedCode.PPSC_1000HZ, 1000) + device.WaitActionDone(pump));
-                Assert.Equal("", device.DispenseBySyringePump(pump, 100f) + device.DispenseBySyringePumpSuck(pump, 100f, 10f) + device.WaitActionDone(pump));
-                Assert.Equal("", device.OpenValveBySyringePump(pump) + device.CloseValveBySyringePump(pump) + device.WaitActionDone(pump));
+                Assert.Equal("", device.DispenseBySyringePump(pump, 100f) + device.WaitActionDone(pump) + device.DispenseBySyringePumpSuck(pump, 100f, 10f) + device.WaitActionDone(pump));
+                Assert.Equal("", device.OpenValveBySyringePump(pump) + device.WaitActionDone(pump) + device.CloseValveBySyringePump(pump) + device.WaitActionDone(pump));
                 instrument.FailNext(pump, (int)e_SyringePumpErrorCode.ERRCODE_NOTINIT);
                 Assert.Equal(e_MotorErrorCode.ERRCODE_TIMEOUT.ToString(), device.ResetBySyringePump(pump) + device.WaitActionDone(pump));
                 Assert.Equal(new[] { "Y002N1R", "S11OP4800R", "S13IP1200R", "S1OD4800R", "S1OD5280P480R", "BR", "OR", "A0R" }, instrument.Sent(pump));
