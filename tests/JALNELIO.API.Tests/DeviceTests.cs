@@ -124,7 +124,8 @@ namespace JALNELIO.API.Tests
                 Assert.True(device.CheckTipIsMounted(sopa));
                 Assert.Equal("", device.DropDiti(sopa) + device.WaitActionDone(sopa));
                 Assert.False(device.CheckTipIsMounted(sopa));
-                Assert.Equal(e_ADPSOCONErrorCode.ERRCODE_NOTIPMOUNTED.ToString(), device.GetDiTiByStep(z, 500) == "" ? device.GetDiTi(z, 50f, sopaID: sopa) : "wait failed");
+                Assert.Equal("", device.GetDiTiByStep(z, 500, bCheck: false));
+                Assert.Equal(e_ADPSOCONErrorCode.ERRCODE_NOTIPMOUNTED.ToString(), device.GetDiTi(z, 50f, sopaID: sopa));
             }
         }
 

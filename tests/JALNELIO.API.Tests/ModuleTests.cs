@@ -61,7 +61,8 @@ namespace JALNELIO.API.Tests
                 device.IOStateChanged += (node, index, oldState, newState) => { lock (changes) changes.Add($"{node}:{index}:{oldState}>{newState}"); };
                 Assert.False(device.GetIOState(board)[3]);
                 Assert.Equal("", device.IOControl(board, 3, true) + device.WaitActionDone(board));
-                Assert.True(device.GetIOStateWithCache(board)[3] == false && device.GetIOState(board)[3]);
+                Assert.False(device.GetIOStateWithCache(board)[3]);
+                Assert.True(device.GetIOState(board)[3]);
                 Assert.True(device.GetIOStateWithCache(board)[3]);
                 Assert.Equal("", device.IOControl(board, 3, false) + device.WaitActionDone(board));
                 device.RefreshIOState(board);
