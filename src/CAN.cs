@@ -119,7 +119,7 @@ namespace JALNELIO.API
         private uint m_canind = 0;
         private VCI_CAN_OBJ[] m_recobj = new VCI_CAN_OBJ[50];
         /// <summary>
-        /// One socket is created per instance and reused for the whole lifetime.
+        /// One socket per link: Disconnect closes it and puts a new one in its place.
         /// </summary>
         private Socket client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
 
@@ -146,9 +146,10 @@ namespace JALNELIO.API
         }
         public int GetFrames(VCI_CAN_OBJ[] recobj)
         {
+            int i = 0;
             lock (RevFrames)
             {
-                for (int i = 0; i < recobj.Length; i++)
+                for (; i < recobj.Length; i++)
                 {
                     if (RevFrames.Count == 0)
                     {
@@ -160,9 +161,9 @@ namespace JALNELIO.API
                     RevFrames.Remove(recobj[i]);
                 }
             }
-            // Returns the array length, not the number of frames copied; slots past the last
-            // available frame keep whatever the caller's array held.
-            return recobj.Length;
+            // Returns the number of frames copied; slots past the last one keep whatever the
+            // caller's array held.
+            return i;
         }
         public uint GetErrInfo()
         {
@@ -201,7 +202,7 @@ namespace JALNELIO.API
         {
             bool pingable = false;
 
-            Ping pingSender = new Ping();
+            using Ping pingSender = new Ping();
             try
             {
                 // Waits up to 3000 ms, and this blocks Connect for that long.
@@ -249,6 +250,7 @@ namespace JALNELIO.API
             }
             // The receive and send loops start only after a successful connect; they are
             // background threads, so they do not keep the process alive.
+            ifExits = false;
             Thread th = new Thread(ReceiveTcpMessage);
             th.IsBackground = true;
             th.Start();
@@ -262,8 +264,11 @@ namespace JALNELIO.API
             // The flag is set before the socket is shut down so the worker loops can tell a
             // deliberate exit from a link failure.
             ifExits = true;
-            // Disconnect(false) leaves this Socket unusable for another Connect.
+            // Disconnect(false) leaves this Socket unusable for another Connect, so a new one
+            // takes its place.
             client.Disconnect(false);
+            client.Close();
+            client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         }
 
     }

@@ -16,6 +16,8 @@ namespace JALNELIO.API
         /// </summary>
         private unsafe void ReceiveTcpMessage()
         {
+            // The link's own socket: Disconnect puts a new one in the field for the next link.
+            Socket socket = client;
             byte[] frame = new byte[13];
             try
             {
@@ -23,7 +25,7 @@ namespace JALNELIO.API
                 {
                     for (int got = 0; got < frame.Length;)
                     {
-                        int n = client.Receive(frame, got, frame.Length - got, SocketFlags.None);
+                        int n = socket.Receive(frame, got, frame.Length - got, SocketFlags.None);
                         if (n == 0) return;
                         got += n;
                     }
@@ -56,9 +58,10 @@ namespace JALNELIO.API
         /// </summary>
         private unsafe void SendMsgs()
         {
+            Socket socket = client;
             try
             {
-                while (!ifExits && client.Connected)
+                while (!ifExits && socket.Connected)
                 {
                     VCI_CAN_OBJ obj;
                     if (!TxMessages.TryDequeue(out obj))
@@ -73,7 +76,7 @@ namespace JALNELIO.API
                     {
                         frame[5 + i] = obj.Data[i];
                     }
-                    client.Send(frame);
+                    socket.Send(frame);
                 }
             }
             catch (SocketException)

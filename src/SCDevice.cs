@@ -340,9 +340,9 @@ namespace JALNELIO.API
             }
             else
             {
-                // The connectType value is not stored for non-RS485 types. Callers wanting TCP
-                // must still call Connect, and ConnectType keeps its CONN_USB default until it is
-                // set.
+                // Callers wanting TCP must still call Connect; the type is stored so that frames go
+                // out through the gateway.
+                ConnectType = connectType;
                 RxCallback = new CAN_Bootloader.RxCallBackFunc(OnRecvPackage);
                 CAN_Bootloader.SetRxPackageCallBack(RxCallback, null);
                 tcpRxCallback = new CanTCP.RxCallBackFunc(OnRecvPackageTcp);
@@ -362,8 +362,9 @@ namespace JALNELIO.API
             // In debug mode no hardware is touched and success is reported.
             if (IfDebug) return true;
             // Clearing the flag before closing lets a later OpenPort reopen even if the close call
-            // fails.
+            // fails. The serial port of an RS485 link is closed too.
             bIsOpen = false;
+            serialPort.Close();
             return CAN_BL_CloseDevice();
         }
         /// <summary>
@@ -670,14 +671,13 @@ namespace JALNELIO.API
                 timeout -= 5;
                 Thread.Sleep(5);
             }//while
-            // Timeout reporting covers only nodes that have an entry marked false. A node that
-            // never had an entry is not listed, so the result can be "" even though the wait timed
-            // out.
+            // Timeout reporting covers every node that is not done, including a node that never
+            // had an entry.
             for (int i = 0; i < nodeIDs.Count; i++)
             {
                 lock (this.bActionDone)
                 {
-                    if (bActionDone.ContainsKey(nodeIDs[i]) && !bActionDone[nodeIDs[i]])
+                    if (!bActionDone.ContainsKey(nodeIDs[i]) || !bActionDone[nodeIDs[i]])
                     {
                         listErrorCode += string.Format("{0}:time out,", nodeIDs[i]);
                     }
@@ -701,9 +701,11 @@ namespace JALNELIO.API
         /// Unlike OpenPort, nothing prevents a second call. Repeat calls are limited only by the
         /// per-endpoint guard inside RecvPackageCheck.
         /// </summary>
-        public bool Connect(string ipAddress, int port)
+        public unsafe bool Connect(string ipAddress, int port)
         {
             if (IfDebug) return true;
+            // Disconnect removes the receive callback, so it is set again for this link.
+            tcpCan.SetRxPackageCallBack(tcpRxCallback, null);
             // IpAddress and Port must be set before the receive thread starts, because the thread
             // builds its guard key from them.
             this.IpAddress = ipAddress;
@@ -1172,7 +1174,7 @@ namespace JALNELIO.API
 
         /// <summary>
         /// Lowers the start and run currents to momentCurrent for this move, then restores them to
-        /// zStartCurrent. zStartCurrent is set only by InitZSOCA (default 100).
+        /// zStartCurrent. zStartCurrent is set only by InitZSOCA and InitSOCA (default 100).
         /// </summary>
         public string MoveZWithMoment(int nodeID, float distance, float speed = 250, bool ifWait = true, bool syncEncoder = false, int momentCurrent = 40)
         {
@@ -1189,7 +1191,7 @@ namespace JALNELIO.API
             else
             {
                 // The restore at the end of the command uses zStartCurrent. If this instance has
-                // never run InitZSOCA, that is the field's default of 100.
+                // never run InitZSOCA or InitSOCA, that is the field's default of 100.
                 result = SendCommandStrings(nodeID, string.Format("K{0}>{1}={2}s{3}A{4}>{5}={6}E", syncEncoder ? "1" : "0", momentCurrent, momentCurrent, speedByStep, distanceByStep, zStartCurrent, zStartCurrent), ifWait);
             }
             return result;
@@ -2802,8 +2804,8 @@ namespace JALNELIO.API
             // request is still sent to IpAddress.
             if (ConnectType == e_ConnectType.CONN_USB) return false;
             // Binds local UDP port 8899. If the port is already in use, this throws before the try
-            // block and the exception reaches the caller.
-            UdpClient udpClient = new UdpClient(8899);
+            // block and the exception reaches the caller. The socket is closed on every way out.
+            using UdpClient udpClient = new UdpClient(8899);
             byte[] reqFrame = new byte[] { 0x3E, 0x3E, 0x19, 0x00, 0x00, 0x0d, 0x0a };
             byte[] rspFrame = new byte[] { 0x3E, 0x3E, 0x29, 0x00, 0x00, 0x0d, 0x0a };
             udpClient.Send(reqFrame, reqFrame.Length, new IPEndPoint(new IPAddress(GetIPBytes()), 8801));

@@ -183,15 +183,18 @@ namespace JALNELIO.API
             {
                 name = string.Format("{0},{1}",IpAddress,Port);
             }
-            // The check and the set are not atomic; two threads starting together can both get
-            // through.
-            if (ifRecvPackageCheck.ContainsKey(name) && ifRecvPackageCheck[name])
+            // The check and the set are made under one lock, so two threads starting together
+            // cannot both get through.
+            lock (ifRecvPackageCheck)
             {
-                return;
-            }
-            else
-            {
-                ifRecvPackageCheck[name] = true;
+                if (ifRecvPackageCheck.ContainsKey(name) && ifRecvPackageCheck[name])
+                {
+                    return;
+                }
+                else
+                {
+                    ifRecvPackageCheck[name] = true;
+                }
             }
             MessageService.WriteLogToFile(MessageService.LOGLEVEL.DEBUG, "begin RecvPackageCheck:" + name);
             Dictionary<int, byte[]> SOCA_RxBufferList = new Dictionary<int, byte[]>();
@@ -236,7 +239,10 @@ namespace JALNELIO.API
                     Thread.Sleep(10);
             }
             // Cleared on exit so that a later open can start a new loop.
-            ifRecvPackageCheck[name] = false;
+            lock (ifRecvPackageCheck)
+            {
+                ifRecvPackageCheck[name] = false;
+            }
             MessageService.WriteLogToFile(MessageService.LOGLEVEL.DEBUG, "exit RecvPackageCheck" + name);
         }
         /// <summary>

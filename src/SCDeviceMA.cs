@@ -233,6 +233,8 @@ namespace JALNELIO.API
         public string MoveYByUnspaceMult(float distance, float speed = 350f, float[] intervals = null)
         {
             if (intervals == null) intervals = new float[] { 9f, 9f, 9f, 9f, 9f, 9f, 9f };
+            // A copy is corrected below, so the caller's array keeps its values.
+            intervals = (float[])intervals.Clone();
             //当值小于9mm的时候是固件计算出来的值，为了方便直接输入间距，所以没有大于9mm的时候自动修正为9mm
             for (int i = 0; i < intervals.Length; i++)
             {
@@ -311,6 +313,8 @@ namespace JALNELIO.API
             float[] intervals = null, AlarmSettings alarmSettings = AlarmSettings.None)
         {
             if (intervals == null) intervals = new float[] { 9f, 9f, 9f, 9f, 9f, 9f, 9f };
+            // A copy is corrected below, so the caller's array keeps its values.
+            intervals = (float[])intervals.Clone();
             //当值小于9mm的时候是固件计算出来的值，为了方便直接输入间距，所以没有大于9mm的时候自动修正为9mm
             for (int i = 0; i < intervals.Length; i++)
             {
@@ -320,8 +324,7 @@ namespace JALNELIO.API
                 }
                 intervals[i] -= 9;//减去固件主动增加的9mm距离
             }
-            // Same gap calculation as MoveYByUnspaceMult; the same length requirement and in-place
-            // modification of intervals apply.
+            // Same gap calculation as MoveYByUnspaceMult; the same length requirement applies.
             float[] diffs = new float[8];
             float sum = 0;
             diffs[YLast - YFirst] = 0;
@@ -462,10 +465,10 @@ namespace JALNELIO.API
             string p = "";
             for (int i = ZFirst; i <= ZLast; i++)
             {
-                // The return value of each LiqDet call is overwritten by the next, so a failure to
-                // send a command is not reported; only the combined wait result is returned. Z
-                // channel n is paired with SOPA channel n through the ID offset.
+                // A failure to send a command is returned at once. Z channel n is paired with SOPA
+                // channel n through the ID offset.
                 p = LiqDet(i, speedBymm, liqSpeedBymm, startBymm, maxBymm, sens, type, i - ZFirst + SopaFirst, adpSuckSpeed, mode, timeout);
+                if (p != "") return p;
             }
             List<int> ids = nodeIDsZ.ToList();
             ids.AddRange(nodeIDsSopa);
@@ -581,13 +584,15 @@ namespace JALNELIO.API
             string p = "";
             for (int i = YFirst; i <= YLast; i++)
             {
-                EnableTrack(i, enable);
+                p = EnableTrack(i, enable);
+                if (p != "") return p;
             }
             p = WaitActionDone(nodeIDsY, 10000);
             if (p != "") return p;
             for (int i = ZFirst; i <= ZLast; i++)
             {
-                EnableTrack(i, enable);
+                p = EnableTrack(i, enable);
+                if (p != "") return p;
             }
             p = WaitActionDone(nodeIDsZ, 10000);
             if (p != "") return p;
@@ -599,13 +604,15 @@ namespace JALNELIO.API
             string p = "";
             for (int i = YFirst; i <= YLast; i++)
             {
-                EnableTrackWithEncoder(i, enable);
+                p = EnableTrackWithEncoder(i, enable);
+                if (p != "") return p;
             }
             p = WaitActionDone(nodeIDsY, 10000);
             if (p != "") return p;
             for (int i = ZFirst; i <= ZLast; i++)
             {
-                EnableTrackWithEncoder(i, enable);
+                p = EnableTrackWithEncoder(i, enable);
+                if (p != "") return p;
             }
             p = WaitActionDone(nodeIDsZ, 10000);
             if (p != "") return p;
@@ -881,13 +888,13 @@ namespace JALNELIO.API
                     timeout -= 5;
                     Thread.Sleep(5);
                 }
-                // On timeout, only nodes with an entry that is still false are reported; nodes
-                // with no entry at all do not appear in the message.
+                // On timeout, every node that is not done is reported, including a node with no
+                // entry at all.
                 for (int i = 0; i < nodeIDs.Count; i++)
                 {
                     lock (bActionDone)
                     {
-                        if (bActionDone.ContainsKey(nodeIDs[i]) && bActionDone[nodeIDs[i]] == false)
+                        if (!bActionDone.ContainsKey(nodeIDs[i]) || bActionDone[nodeIDs[i]] == false)
                         {
                             str += string.Format("{0}:time out,", nodeIDs[i]);
                         }

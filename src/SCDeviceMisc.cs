@@ -160,7 +160,7 @@ namespace JALNELIO.API
                 if (maxDistance != 0)
                 {
                     int maxDistanceByStep = (int)Math.Round(maxDistance / PerMMZ);
-                    int posZ = QueryValueZ(nodeID);
+                    int posZ = Math.Abs(QueryValueZ(nodeID));
                     followDistanceByStep = Math.Min(followDistanceByStep, maxDistanceByStep - posZ);
                     if (followDistanceByStep < 0) followDistanceByStep = 0;
                 }
@@ -194,7 +194,7 @@ namespace JALNELIO.API
                 if (maxDistance != 0)
                 {
                     int maxDistanceByStep = (int)Math.Round(maxDistance / PerMMZ);
-                    int posZ = QueryValueZ(nodeID);
+                    int posZ = Math.Abs(QueryValueZ(nodeID));
                     followDistanceByStep = Math.Min(followDistanceByStep, maxDistanceByStep - posZ);
                     if (followDistanceByStep < 0) followDistanceByStep = 0;
                 }
@@ -273,6 +273,8 @@ namespace JALNELIO.API
             if (maxVolume < 10) maxVolume = 10;
             int speedByStep = (int)Math.Round(speedBymm / GetPerMM(AxisTypeEnum.Z, nodeID));
             int speedStartByStep = (int)Math.Round(speedStartBymm / GetPerMM(AxisTypeEnum.Z, nodeID));
+            // Saved so that moves using moment current can restore it afterwards.
+            zStartCurrent = startCurrent;
             return SendCommandStringsBySOCA(nodeID, string.Format("1(/3T15/2C{0}HE1/1J50b{1}c{2}a{3}>{4}={5}<{6}d0H{7}E)",
                                                                   maxVolume, speedStartByStep, speedStartByStep, acceleration, startCurrent, startCurrent, holdCurrent, speedByStep), false, false);
         }
@@ -540,8 +542,9 @@ namespace JALNELIO.API
             SendCommandStringsBySOCA(nodeID, "0/3Qs24", false, false);
             WaitActionDone(nodeID, 10000);
             string value = (string)ResponseQueryValue[nodeID];
-            // Bit 2 holds the anti-drip switch, as in SetAntiDrippingSOCA.
-            return ((int.Parse(value) >> 2) & 1) == 1;
+            // Bit 2 holds the anti-drip switch, as in SetAntiDrippingSOCA. An empty reply gives
+            // false.
+            return value != "" && ((int.Parse(value) >> 2) & 1) == 1;
         }
 
         private string GetAntiDrippingSampleTimeSOCA(int nodeID)

@@ -169,10 +169,10 @@ namespace JALNELIO.API
                 if (maxDistance != 0)
                 {
                     int maxIndex = (int)Math.Round(maxDistance / PerMMZ);
-                    int currentIndex = QueryValueZ(nodeID);
+                    int currentIndex = Math.Abs(QueryValueZ(nodeID));
                     // Keeps the follow-up stroke within maxDistance measured from the current Z
-                    // index, and clamps it at 0 if the arm is already past the limit. maxDistance
-                    // 0 means no limit.
+                    // index (without its sign, as GetZ reads it), and clamps it at 0 if the arm is
+                    // already past the limit. maxDistance 0 means no limit.
                     followupIndex = Math.Min(followupIndex, maxIndex - currentIndex);
                     if (followupIndex < 0) followupIndex = 0;
                 }
@@ -230,7 +230,7 @@ namespace JALNELIO.API
                 if (maxDistance != 0)
                 {
                     int maxIndex = (int)Math.Round(maxDistance / PerMMZ);
-                    int currentIndex = QueryValueZ(nodeID);
+                    int currentIndex = Math.Abs(QueryValueZ(nodeID));
                     followupIndex = Math.Min(followupIndex, maxIndex - currentIndex);
                     if (followupIndex < 0) followupIndex = 0;
                 }
@@ -350,10 +350,11 @@ namespace JALNELIO.API
             if (IfDebug) return 0;
             int iReturn = 0;
             bool b = false;
+            // The old reply is cleared first, so a reply that does not come gives 0 rather than
+            // an earlier value.
+            ResponseQueryValue[nodeID] = "";
             b = SendCommandStringsBySOCA(nodeID, "0/3Qs31");
             string errCode = WaitActionDone(nodeID);
-            // The reply is read whatever WaitActionDone returned; after a timeout this is whatever
-            // value was stored last, and a node with no entry throws KeyNotFoundException.
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -374,6 +375,7 @@ namespace JALNELIO.API
             double dReturn = 0;
             bool b = false;
 
+            ResponseQueryValue[nodeID] = "";
             b = SendCommandStringsBySOCA(nodeID, "0/3Qstr33");
             string errCode = WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
@@ -399,6 +401,7 @@ namespace JALNELIO.API
             double dReturn = 0;
             bool b = false;
 
+            ResponseQueryValue[nodeID] = "";
             b = SendCommandStringsBySOCA(nodeID, "0/3Qstr29");
             string errCode = WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
@@ -421,6 +424,7 @@ namespace JALNELIO.API
             if (IfDebug) return 0;
             int iReturn = 0;
             bool b = false;
+            ResponseQueryValue[nodeID] = "";
             b = SendCommandStringsBySOCA(nodeID, "0/3Qs30");
             string errCode = WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
@@ -443,6 +447,7 @@ namespace JALNELIO.API
             int iReturn = 0;
             bool b = false;
 
+            ResponseQueryValue[nodeID] = "";
             b = SendCommandStringsBySOCA(nodeID, "0/3Qs32");
             string errCode = WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
@@ -745,7 +750,7 @@ namespace JALNELIO.API
                     }
                 }
             }
-            ++exitCnt;
+            System.Threading.Interlocked.Increment(ref exitCnt);
             ifRecvPackageCheckDevice = false;
             MessageService.WriteLogToFile(MessageService.LOGLEVEL.DEBUG, "end DeviceRecvPackageCheck");
         }
@@ -1311,9 +1316,8 @@ namespace JALNELIO.API
             }
             for (int i = 0; i < nodeIDs.Count; i++)
             {
-                // Indexes bActionDone directly, so a node that never reported any status throws
-                // KeyNotFoundException here instead of being marked as timed out.
-                if (bActionDone[nodeIDs[i]] == false)
+                // A node that never reported any status is marked as timed out too.
+                if (!bActionDone.ContainsKey(nodeIDs[i]) || bActionDone[nodeIDs[i]] == false)
                 {
                     strErrCode[nodeIDs[i]] = e_SOCAErrCode.SOCA_Timeout.ToString();
                     MessageService.WriteLogToFile(MessageService.LOGLEVEL.ERROR, string.Format("Done:{0} time out\n", nodeIDs[i]));

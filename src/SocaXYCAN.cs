@@ -117,7 +117,7 @@ namespace JALNELIO.API
                     }
                 }
             }
-            ++exitCnt;
+            Interlocked.Increment(ref exitCnt);
             lock (ifRecvPackageChecks)
             {
                 ifRecvPackageChecks[id] = false;

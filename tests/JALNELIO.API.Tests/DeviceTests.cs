@@ -45,6 +45,10 @@ namespace JALNELIO.API.Tests
             Assert.Equal(127f, device.GetYPos(8), 2);
             Assert.True(device.RestartEthernetAdapter());
             device.Disconnect();
+            Assert.True(device.Connect("127.0.0.1", port));
+            Assert.Equal("", device.MoveY(8, 63.5f) + device.WaitActionDone(8));
+            Assert.Equal(63.5f, device.GetYPos(8), 2);
+            device.Disconnect();
         }
 
         [Fact]
@@ -70,6 +74,7 @@ namespace JALNELIO.API.Tests
                 Assert.Equal("", device.Stop(9));
                 Assert.Equal("", device.Stop(new List<int> { 9, 10 }));
                 Assert.Equal("", device.WaitActionDone(new List<int> { 9, 10 }));
+                Assert.Equal("99:time out,", device.WaitActionDone(new List<int> { 9, 99 }, 50));
 
                 device.SetPerMMByID(10, 0.5f);
                 Assert.Equal("", device.MoveX(10, 100f) + device.WaitActionDone(10));

@@ -25,8 +25,12 @@ namespace JALNELIO.API.Tests
                 Assert.Equal("", ma.InitAllArm(toHomeModeY: 0, toHomeModeZ: 0));
                 Assert.Equal(2f, ma.GetYPos(13), 1);
                 Assert.Equal("", ma.InitAllSOPA());
-                Assert.Equal("", ma.MoveYByUnspaceMult(100f, intervals: new float[] { 12, 9, 10 }));
+                var intervals = new float[] { 12, 9, 10 };
+                Assert.Equal("", ma.MoveYByUnspaceMult(100f, intervals: intervals));
                 Assert.Equal(new[] { 104f, 102f, 103f, 103f }, Enumerable.Range(11, 4).Select(id => (float)System.Math.Round(ma.GetYPos(id))));
+                Assert.Equal("", ma.MoveXYUnspaceByMult(5, 50f, 100f, intervals: intervals));
+                Assert.Equal(new[] { 104f, 102f, 103f, 103f }, Enumerable.Range(11, 4).Select(id => (float)System.Math.Round(ma.GetYPos(id))));
+                Assert.Equal(new float[] { 12, 9, 10 }, intervals);
                 Assert.Equal("", ma.MoveYByMult(100f));
                 Assert.Equal("", ma.MoveXYByMult(5, 100f, 50f));
                 Assert.Equal(new[] { 50f, 51f, 52f, 53f }, Enumerable.Range(11, 4).Select(id => (float)System.Math.Round(ma.GetYPos(id))));
@@ -46,6 +50,9 @@ namespace JALNELIO.API.Tests
                 instrument.FailNext(12, (int)e_MotorErrorCode.ERRCODE_NOTINIT);
                 Assert.Equal("12:ERRCODE_NOTINIT,", ma.MoveYByMult(120f));
                 Assert.True(Rig.Within(() => Enumerable.Range(11, 4).All(id => instrument.Sent(id).Last() == "S")));
+
+                ma.RegisteNewNodeID(ProtocolTypeEnum.SOCA, 22);
+                Assert.Equal(e_CommonErrorCode.ERRCODE_INAPPLICABLE.ToString(), ma.LiqDetByMult(100f, 10f, 5f, 80f, 5, 0, 0));
             }
         }
 

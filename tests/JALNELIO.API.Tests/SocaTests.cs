@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using Xunit;
 using static JALNELIO.API.Utility;
 
@@ -21,12 +22,15 @@ namespace JALNELIO.API.Tests
                 const int soca = 3;
                 device.RegisteNodeID(ProtocolTypeEnum.SOCA, new List<int> { soca });
                 device.RegisteDeviceType(soca, DeviceTypeEnum.SOCA);
-                Assert.Equal("", device.InitSOCA(soca) + device.WaitActionDone(soca));
+                Assert.Equal("", device.InitSOCA(soca, startCurrent: 80) + device.WaitActionDone(soca));
+                Assert.Equal("", device.MoveZWithMoment(soca, 10f) + device.WaitActionDone(soca));
+                Assert.EndsWith(">80=80E", instrument.Sent(soca).Last());
                 Assert.Equal("", device.InitZ(soca) + device.WaitActionDone(soca) + device.InitSOPA(soca) + device.WaitActionDone(soca));
                 Assert.Equal("", device.MoveZ(soca, 50f) + device.WaitActionDone(soca));
                 Assert.Equal(50f, device.GetZ(soca), 1);
                 Assert.Equal("", device.GetDiTi(soca, 60f));
-                Assert.Equal("", device.AspirateSOCA(soca, 100f, ifFollowup: true, maxDistance: 60f) + device.WaitActionDone(soca));
+                Assert.Equal("", device.MoveZ(soca, -50f) + device.WaitActionDone(soca) + device.AspirateSOCA(soca, 100f, ifFollowup: true, maxDistance: 52f) + device.WaitActionDone(soca));
+                Assert.EndsWith("R21E)", instrument.Sent(soca).Last());
                 Assert.Equal("100.000", device.QueryValueSOCA(soca, "0/3Qs64"));
                 Assert.Equal("", device.DispenseSOCA(soca, 100f, ifFollowup: true) + device.WaitActionDone(soca));
                 Assert.Equal("", device.AspirateSOCAWithMoment(soca, 10f) + device.WaitActionDone(soca));
@@ -90,6 +94,8 @@ namespace JALNELIO.API.Tests
             Assert.Equal(e_MotorErrorCode.ERRCODE_OVERLIMIT_D.ToString(), xy.MoveY(8, 400));
             Assert.Equal("", xy.LiqDet(3, 5, 80) + xy.WaitActionDone(3));
             Assert.Equal("", xy.Aspirate(3, 100) + xy.WaitActionDone(3) + xy.Dispense(3, 100) + xy.WaitActionDone(3));
+            Assert.Equal("", xy.MoveZ(3, -50) + xy.WaitActionDone(3) + xy.Aspirate(3, 100, ifFollowup: true, maxDistance: 52) + xy.WaitActionDone(3));
+            Assert.EndsWith("R21E)", instrument.Sent(3).Last());
             Assert.Equal("", xy.GetDiTi(3, 60, ifCheck: true) + xy.GetDiTi(new List<int> { 3, 4 }, 60, ifCheck: true));
             Assert.Equal("", xy.SetADPBlockThr(3, 30) + xy.SetADPCalRatio(3, 1.5) + xy.SaveADPSetting(3));
             Assert.Equal(30, xy.GetADPBlockThr(3));
@@ -117,6 +123,7 @@ namespace JALNELIO.API.Tests
             Assert.Equal("3:SOCA_Parameter_Wrong,", xy.WaitActionDone(new List<int> { 3 }));
             Assert.Equal("", xy.MoveZ(5, 10));
             Assert.Equal(e_SOCAErrCode.SOCA_Timeout.ToString(), xy.WaitActionDone(5, 50));
+            Assert.Equal(e_SOCAErrCode.SOCA_Timeout.ToString(), xy.WaitActionDone(new List<int> { 3, 6 }, 50));
 
             Assert.Equal("", xy.DropDiti(3) + xy.WaitActionDone(3));
             Assert.Equal(e_SOCAErrCode.SOCA_No_TIP.ToString(), xy.GetDiTi(3, 60, ifCheck: true));
@@ -128,6 +135,8 @@ namespace JALNELIO.API.Tests
             Assert.True(xy.Connect("127.0.0.1", 20000 + port));
             Assert.Equal("", xy.MoveZ(4, 30) + xy.WaitActionDone(4));
             Assert.Equal(30, xy.GetZ(4), 1);
+            instrument.Dispose();
+            Assert.Equal(0, xy.GetADPBlockThr(4));
             var watch = Stopwatch.StartNew();
             xy.Dispose();
             Assert.True(watch.ElapsedMilliseconds < 2000);
