@@ -33,12 +33,12 @@ namespace JALNELIO.API
     }
     public static class CONSTDEF
     {
-        public static byte ADP_ID = (byte)0x30;
-        public static byte ZAxis_ID = (byte)0x31;
-        public static byte SOCA_ID = (byte)0x33;
-        public static byte SOCA_FRAME_HEADER = (byte)0x2;
-        public static byte SOCA_FRAME_TAIL = (byte)0x3;
-        public static byte SOCA_BROADCAST_ID = (byte)0x3F;
+        public static byte ADP_ID = 0x30;
+        public static byte ZAxis_ID = 0x31;
+        public static byte SOCA_ID = 0x33;
+        public static byte SOCA_FRAME_HEADER = 0x2;
+        public static byte SOCA_FRAME_TAIL = 0x3;
+        public static byte SOCA_BROADCAST_ID = 0x3F;
     }
     [StructLayout(LayoutKind.Sequential)]
     public struct CHGDESIPANDPORT

@@ -1132,8 +1132,8 @@ namespace JALNELIO.API
             if (maxTrip != 0 && distance > maxTrip) return e_CommonErrorCode.ERRCODE_EXCEED_MAX_TRIP.ToString();
             // When alarm settings are given, they wrap the move as "F<n>" ... "F0", so the alarm
             // is active only during this move.
-            result = SendCommandStrings(nodeID, string.Format("{0}s{1}A{2}{3}E", (int)alarmSettings != 0 ? string.Format("F{0}", (int)alarmSettings) : "",
-                                speedByStep, distanceByStep, (int)alarmSettings != 0 ? "F0" : ""));
+            result = SendCommandStrings(nodeID, string.Format("{0}s{1}A{2}{3}E", alarmSettings != 0 ? string.Format("F{0}", (int)alarmSettings) : "",
+                                speedByStep, distanceByStep, alarmSettings != 0 ? "F0" : ""));
             return result;
         }
 
@@ -1300,8 +1300,8 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string MoveStep(int nodeID, int distance, int speed, bool ifRelativeDistance = false, bool ifWait = true, int acceleration = 0, int startSpeed = 0, int stopSpeed = 0, AlarmSettings alarmSettings = AlarmSettings.None)
         {
-            string result = SendCommandStrings(nodeID, string.Format("{0}{1}{2}{3}{4}{5}{6}{7}E", (int)alarmSettings != 0 ? string.Format("F{0}", (int)alarmSettings) : "", acceleration > 0 ? string.Format("a{0}", acceleration) : "",
-                                                                      startSpeed > 0 ? string.Format("b{0}", startSpeed) : "", stopSpeed > 0 ? string.Format("c{0}", stopSpeed) : "", speed > 0 ? string.Format("s{0}", speed) : "", ifRelativeDistance ? "R" : "A", distance, (int)alarmSettings != 0 ? "F0" : ""), ifWait);
+            string result = SendCommandStrings(nodeID, string.Format("{0}{1}{2}{3}{4}{5}{6}{7}E", alarmSettings != 0 ? string.Format("F{0}", (int)alarmSettings) : "", acceleration > 0 ? string.Format("a{0}", acceleration) : "",
+                                                                      startSpeed > 0 ? string.Format("b{0}", startSpeed) : "", stopSpeed > 0 ? string.Format("c{0}", stopSpeed) : "", speed > 0 ? string.Format("s{0}", speed) : "", ifRelativeDistance ? "R" : "A", distance, alarmSettings != 0 ? "F0" : ""), ifWait);
             return result;
         }
 

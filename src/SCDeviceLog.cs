@@ -105,7 +105,7 @@ namespace JALNELIO.API
                     // SOCAParser, or it overflows.
                     SOCA_RxBufferList[(int)msg.id][RxWriteIndexList[(int)msg.id]++] = b;
                 }
-                SOCAParser.Parse(SOCA_RxBufferList, (uint)msg.id, this, msg, RxWriteIndexList);
+                SOCAParser.Parse(SOCA_RxBufferList, msg.id, this, msg, RxWriteIndexList);
             });
         }
 
