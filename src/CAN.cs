@@ -230,7 +230,6 @@ namespace JALNELIO.API
         }
         public int Connect(string ip, int port)
         {
-            string desIP = ip;
             // A host that blocks ICMP echo fails here even if the TCP port is open.
             if (!PingNetAddress(ip))
             {
@@ -242,9 +241,9 @@ namespace JALNELIO.API
                 return 1;
             try
             {
-                client.Connect(desIP, port);
+                client.Connect(ip, port);
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return -1;
             }

@@ -391,11 +391,10 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string AspirateBySyringePump(int nodeID, float aspirationVol, e_PUMPSpeedCode speed = e_PUMPSpeedCode.PPSC_1400HZ, int syringePumpSize = 500)
         {
-            string result = "";
             // Scales volume to steps with 24000 steps per full syringe. Example: 100 µL in a 500
             // µL syringe gives 4800. Truncated, not rounded.
             SendCommandStringsByTECAN(nodeID, string.Format("S{0}OP{1}R", (int)speed, (int)(24000f * aspirationVol / syringePumpSize)));
-            return result;
+            return "";
         }
 
         /// <summary>
@@ -408,9 +407,8 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string AspirateBySyringePumpIn(int nodeID, float aspirationVol, e_PUMPSpeedCode speed = e_PUMPSpeedCode.PPSC_1400HZ, int syringePumpSize = 500)
         {
-            string result = "";
             SendCommandStringsByTECAN(nodeID, string.Format("S{0}IP{1}R", (int)speed, (int)(24000f * aspirationVol / syringePumpSize)));
-            return result;
+            return "";
         }
 
         /// <summary>
@@ -423,9 +421,8 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string DispenseBySyringePump(int nodeID, float dispenseVol, e_PUMPSpeedCode speed = e_PUMPSpeedCode.PPSC_5600HZ, int syringePumpSize = 500)
         {
-            string result = "";
             SendCommandStringsByTECAN(nodeID, string.Format("S{0}OD{1}R", (int)speed, (int)(24000f * dispenseVol / syringePumpSize)));
-            return result;
+            return "";
         }
 
         /// <summary>
@@ -439,12 +436,11 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string DispenseBySyringePumpSuck(int nodeID, float dispenseVol, float suckbackVol, e_PUMPSpeedCode speed = e_PUMPSpeedCode.PPSC_5600HZ, int syringePumpSize = 500)
         {
-            string result = "";
             // The suck-back volume is dispensed extra and then drawn back, so the net result is
             // dispenseVol.
             SendCommandStringsByTECAN(nodeID, string.Format("S{0}OD{1}{2}R", (int)speed, (int)(24000f * (dispenseVol + suckbackVol) / syringePumpSize),
                                                             suckbackVol > 0 ? string.Format("P{0}", (int)(24000f * suckbackVol / syringePumpSize)) : ""));
-            return result;
+            return "";
         }
 
         /// <summary>

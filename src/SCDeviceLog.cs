@@ -111,7 +111,6 @@ namespace JALNELIO.API
 
         private unsafe void ParseCanProtocalByTECAN(List<CAN_msg> pCanMessages)
         {
-            byte[] data = null;
             pCanMessages.ForEach(msg =>
             {
                 int nodeID = GetNodeID(ProtocolTypeEnum.TECAN, (int)msg.id);
@@ -275,8 +274,7 @@ namespace JALNELIO.API
             Thread thr = new Thread(new ParameterizedThreadStart(OnRecvPackageEvent));
             thr.Start(pack);
 
-            var data = new byte[sizeof(CAN_msg)];
-            data = Utility.StructToBytes(pack);
+            var data = Utility.StructToBytes(pack);
             builder.Clear();
             foreach (var item in data)
             {

@@ -126,9 +126,7 @@ namespace JALNELIO.API
         public string ADPReset(int nodeID, double speed = 5000, double startSpeed = 2000, double acceleration = 300000, double retention = 0)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2a{0}s{1}b{2}c{3}A{4}E", acceleration, (int)speed, (int)startSpeed, (int)startSpeed, retention));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2a{0}s{1}b{2}c{3}A{4}E", acceleration, (int)speed, (int)startSpeed, (int)startSpeed, retention));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
@@ -152,7 +150,6 @@ namespace JALNELIO.API
             double followupSpeed = 10, double followupDistance = 3, double maxDistance = 0, int timeout = 0)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             bool b = false;
 
             // Micro-volume path: draws 3 extra units beyond the request and then dispenses 3 (D3),
@@ -217,7 +214,6 @@ namespace JALNELIO.API
             )
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             bool b = false;
 
             if ((ifMicroVol) && (aspirationVol < 5))
@@ -281,12 +277,10 @@ namespace JALNELIO.API
         {
             if (IfDebug) return "";
 
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
-            bool b = false;
             // The plunger dispenses the requested volume plus the suck-back volume, rounded to 3
             // decimals. When suckbackVol > 0 it then draws suckbackVol back at its own speeds and
             // viscosity setting, so the net output equals dispenseVol.
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2a{0}s{1}b{2}c{3}D{4}{5}E",
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2a{0}s{1}b{2}c{3}D{4}{5}E",
                 acceleration, speed, startSpeed, startSpeed, Math.Round(dispenseVol + suckbackVol, 3),
                 suckbackVol > 0 ? $"a500000b{suckCutSpeed}c{suckCutSpeed}s{suckMaxSpeed}]{suckViscosity}P{suckbackVol}" : ""));
             int isTimeOut = WaitACK(nodeID);
@@ -301,9 +295,7 @@ namespace JALNELIO.API
         public string DropDiti(int nodeID)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
-            bool b = false;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2RE"));
+            SendCommandStringsBySOCA(nodeID, string.Format("1/2RE"));
             int isTimeOut = WaitACK(nodeID);
             if (isTimeOut == 0)
             {
@@ -316,7 +308,7 @@ namespace JALNELIO.API
         public bool EnableTrackY(int nodeID, bool enable)
         {
             if (IfDebug) return true;
-            bool b = SendCommandStrings(nodeID, string.Format("Y{0}K{1}E",
+            SendCommandStrings(nodeID, string.Format("Y{0}K{1}E",
                 enable ? 1 : 0,
                 enable ? 1 : 0));//自动检测丢步且报警
             int isTimeOut = WaitACK(nodeID);
@@ -331,7 +323,7 @@ namespace JALNELIO.API
         public bool EnableTrackZ(int nodeID, bool enable)
         {
             if (IfDebug) return true;
-            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/1Y{0}E", enable ? 1 : 0));
+            SendCommandStringsBySOCA(nodeID, string.Format("1/1Y{0}E", enable ? 1 : 0));
             int isTimeOut = WaitACK(nodeID);
             if (isTimeOut == 0)
             {
@@ -349,12 +341,11 @@ namespace JALNELIO.API
         {
             if (IfDebug) return 0;
             int iReturn = 0;
-            bool b = false;
             // The old reply is cleared first, so a reply that does not come gives 0 rather than
             // an earlier value.
             ResponseQueryValue[nodeID] = "";
-            b = SendCommandStringsBySOCA(nodeID, "0/3Qs31");
-            string errCode = WaitActionDone(nodeID);
+            SendCommandStringsBySOCA(nodeID, "0/3Qs31");
+            WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -373,11 +364,10 @@ namespace JALNELIO.API
         {
             if (IfDebug) return 0;
             double dReturn = 0;
-            bool b = false;
 
             ResponseQueryValue[nodeID] = "";
-            b = SendCommandStringsBySOCA(nodeID, "0/3Qstr33");
-            string errCode = WaitActionDone(nodeID);
+            SendCommandStringsBySOCA(nodeID, "0/3Qstr33");
+            WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -399,11 +389,10 @@ namespace JALNELIO.API
         {
             if (IfDebug) return 0;
             double dReturn = 0;
-            bool b = false;
 
             ResponseQueryValue[nodeID] = "";
-            b = SendCommandStringsBySOCA(nodeID, "0/3Qstr29");
-            string errCode = WaitActionDone(nodeID);
+            SendCommandStringsBySOCA(nodeID, "0/3Qstr29");
+            WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -423,10 +412,9 @@ namespace JALNELIO.API
         {
             if (IfDebug) return 0;
             int iReturn = 0;
-            bool b = false;
             ResponseQueryValue[nodeID] = "";
-            b = SendCommandStringsBySOCA(nodeID, "0/3Qs30");
-            string errCode = WaitActionDone(nodeID);
+            SendCommandStringsBySOCA(nodeID, "0/3Qs30");
+            WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -445,11 +433,10 @@ namespace JALNELIO.API
         {
             if (IfDebug) return 0;
             int iReturn = 0;
-            bool b = false;
 
             ResponseQueryValue[nodeID] = "";
-            b = SendCommandStringsBySOCA(nodeID, "0/3Qs32");
-            string errCode = WaitActionDone(nodeID);
+            SendCommandStringsBySOCA(nodeID, "0/3Qs32");
+            WaitActionDone(nodeID);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -597,13 +584,12 @@ namespace JALNELIO.API
         public bool CheckTipIsMounted(int nodeID)
         {
             bool bReturn = false;
-            bool b = false;
             // Clears the old reply and ACK so that an empty string after the wait means no reply
             // arrived, which gives false rather than a stale result.
             ResponseQueryValue[nodeID] = "";
             bACKGotWithID[nodeID] = 0;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("0/3Qs28"), false);
-            string errCode = WaitActionDone(nodeID, 10000);
+            SendCommandStringsBySOCA(nodeID, string.Format("0/3Qs28"), false);
+            WaitActionDone(nodeID, 10000);
             string strValue = (string)ResponseQueryValue[nodeID];
             if (strValue != "")
             {
@@ -675,8 +661,7 @@ namespace JALNELIO.API
             // The maximum volume is clamped to 10..1080 rather than rejected.
             if (maxVolume < 10) maxVolume = 10;
             if (maxVolume > 1080) maxVolume = 1080;
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
-            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/3T15/2C{0}HE", maxVolume));
+            SendCommandStringsBySOCA(nodeID, string.Format("1/3T15/2C{0}HE", maxVolume));
             int isTimeOut = WaitACK(nodeID);
             if (isTimeOut == 0)
             {
@@ -773,8 +758,8 @@ namespace JALNELIO.API
             // position.
             ResponseQueryValue[noteID] = "";
             bACKGotWithID[noteID] = 0;
-            bool b = SendCommandStringsBySOCA(noteID, string.Format("0/3Qm27"), false);
-            string errCode = WaitActionDone(noteID, 10000);
+            SendCommandStringsBySOCA(noteID, string.Format("0/3Qm27"), false);
+            WaitActionDone(noteID, 10000);
             if ((string)ResponseQueryValue[noteID] != "")
             {
                 iReturn = int.Parse((string)ResponseQueryValue[noteID]);
@@ -792,8 +777,7 @@ namespace JALNELIO.API
         {
             try
             {
-                byte[] NetBuffer = new byte[sizeof(CAN_Bootloader.CAN_msg)];
-                NetBuffer = Utility.StructToBytes(TxMessage);
+                byte[] NetBuffer = Utility.StructToBytes(TxMessage);
                 StringBuilder sb = new StringBuilder();
                 foreach (var item in NetBuffer)
                 {
@@ -839,8 +823,7 @@ namespace JALNELIO.API
             //记录流水callback
             try
             {
-                byte[] NetBuffer = new byte[sizeof(CAN_Bootloader.CAN_msg)];
-                NetBuffer = Utility.StructToBytes(msg);
+                byte[] NetBuffer = Utility.StructToBytes(msg);
                 StringBuilder sb = new StringBuilder();
                 foreach(var item in NetBuffer)
                 {
@@ -874,9 +857,8 @@ namespace JALNELIO.API
         public string InitX(int nodeID, bool ifReverseDirection = false)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             // Homing string for the X axis: d0 or d1 picks the homing direction.
-            bool b = SendCommandStrings(nodeID, "X64%10J100b20c20a15000>200=200<100d" + (ifReverseDirection ? "1" : "0") + "H100>200=300E");
+            SendCommandStrings(nodeID, "X64%10J100b20c20a15000>200=200<100d" + (ifReverseDirection ? "1" : "0") + "H100>200=300E");
             int isTimeOut = WaitACK(nodeID);
             if (isTimeOut == 0)
             {
@@ -889,10 +871,9 @@ namespace JALNELIO.API
         public string InitY(int nodeID, double speedBymm = 50, bool ifReverseDirection = false)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             // Y speed in mm/s is converted to steps: 50 / 0.0635 gives about 787.
             int iSpeedY = (int)Math.Round(speedBymm / PerMMY);
-            bool b = SendCommandStrings(nodeID, string.Format("b200c200a30000o1>100=100<40d{0}]1H{1}>150=150K0E",
+            SendCommandStrings(nodeID, string.Format("b200c200a30000o1>100=100<40d{0}]1H{1}>150=150K0E",
             ifReverseDirection ? "1" : "0", iSpeedY));
             int isTimeOut = WaitACK(nodeID);
             if (isTimeOut == 0)
@@ -906,12 +887,11 @@ namespace JALNELIO.API
         public string InitZ(int nodeID, double speedBymm = 35, bool bWaitACK = false)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             int iSpeedZ = (int)Math.Round(speedBymm / PerMMZ);
             // Currents are stored as mA and sent as tenths: InitCurrent 1000 becomes 100,
             // HoldCurrent 400 becomes 40, WorkCurrent 1400 becomes 140. The ACK wait is skipped
             // unless bWaitACK is set.
-            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/1b50c50J50>{0}={1}<{2}d0H{3}>{4}={5}E",
+            SendCommandStringsBySOCA(nodeID, string.Format("1/1b50c50J50>{0}={1}<{2}d0H{3}>{4}={5}E",
                 conf.InitCurrent / 10, conf.InitCurrent / 10, conf.HoldCurrent / 10,
                 iSpeedZ, conf.WorkCurrent / 10, conf.WorkCurrent / 10));
             if (bWaitACK)
@@ -935,10 +915,7 @@ namespace JALNELIO.API
             bool silence = false)
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             bool b = false;
-            string strErr = "";
-            int isTimeOut = 0;
             if (maxPos > GetMaxTripZ(nodeID))
             {
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
@@ -955,7 +932,7 @@ namespace JALNELIO.API
 
             b = SendCommandStringsBySOCA(nodeID,
                 $"1(/3T{timeout}/1b50c50a60000s{iSpeedDet}A{ipBegin}F1s{iSpeedDet2}A{ipEnd}F0E/2G{(silence ? "1" : "0")}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
-            isTimeOut = WaitACK(nodeID);
+            int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
@@ -970,10 +947,7 @@ namespace JALNELIO.API
             )
         {
             if (IfDebug) return "";
-            e_SOCAErrCode errCode = e_SOCAErrCode.SOCA_Command_OK;
             bool b = false;
-            string strErr = "";
-            int isTimeOut = 0;
             if (maxPos > GetMaxTripZ(nodeID))
             {
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
@@ -985,7 +959,7 @@ namespace JALNELIO.API
             if (timeout <= 1) timeout = 10;
             b = SendCommandStringsBySOCA(nodeID,
                 $"1(/3T{timeout}S/1b50c50a60000s{iSpeedDet}A{ipBegin}>40={momentCurrent}F1s{iSpeedDet2}A{ipEnd}F0>{conf.WorkCurrent / 10}={conf.WorkCurrent / 10}E/2G{(int)LiqMode}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
-            isTimeOut = WaitACK(nodeID);
+            int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
@@ -1106,9 +1080,7 @@ namespace JALNELIO.API
         public string SetADPBlockThr(int nodeID, int value)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2%{0}E", value));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2%{0}E", value));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
@@ -1116,8 +1088,7 @@ namespace JALNELIO.API
             }
             // Setting commands wait first for the ACK and then for completion, and return the
             // completion code, which may be a timeout.
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         /// <summary>
@@ -1127,16 +1098,13 @@ namespace JALNELIO.API
         public string SetADPCalOffset(int nodeID, double value)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2e{0}E", value));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2e{0}E", value));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
             }
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         /// <summary>
@@ -1146,17 +1114,14 @@ namespace JALNELIO.API
         public string SetADPCalRatio(int nodeID, double value)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
 
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2j{0}E", value));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2j{0}E", value));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
             }
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         /// <summary>
@@ -1166,16 +1131,13 @@ namespace JALNELIO.API
         public string SetADPEmptyThr(int nodeID, int value)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2${0}E", value));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2${0}E", value));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
             }
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         /// <summary>
@@ -1185,17 +1147,14 @@ namespace JALNELIO.API
         public string SetADPFoamThr(int nodeID, int value)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
 
-            b = SendCommandStringsBySOCA(nodeID, string.Format("1/2!{0}E", value));
+            bool b = SendCommandStringsBySOCA(nodeID, string.Format("1/2!{0}E", value));
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
             }
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         /// <summary>
@@ -1205,17 +1164,14 @@ namespace JALNELIO.API
         public string SaveADPSetting(int nodeID)
         {
             if (IfDebug) return "";
-            string errCode = e_SOCAErrCode.SOCA_Command_OK.ToString();
-            bool b = false;
 
-            b = SendCommandStringsBySOCA(nodeID, "1/2WE");
+            bool b = SendCommandStringsBySOCA(nodeID, "1/2WE");
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
                 return e_SOCAErrCode.SOCA_Command_Send_Fail.ToString();
             }
-            errCode = WaitActionDone(nodeID, 10000);
-            return errCode;
+            return WaitActionDone(nodeID, 10000);
         }
 
         public void SetMaxTripY(int nodeID, double value)
