@@ -129,7 +129,7 @@ namespace JALNELIO.API
         /// <summary>
         /// 电机当前是否在动作中
         /// </summary>
-        private readonly Dictionary<int, int> OpSuatu = new Dictionary<int, int>();  
+        private readonly Dictionary<int, int> OpStatus = new Dictionary<int, int>();  
         /// <summary>
         /// Set false when a command is sent and true when a completion frame arrives.
         /// WaitActionDone polls it under a lock on the dictionary itself.
@@ -219,7 +219,7 @@ namespace JALNELIO.API
         /// <summary>
         /// Count of bytes held in RS485Buf. It must not exceed 1024.
         /// </summary>
-        private int RS482Cnt = 0;
+        private int RS485Cnt = 0;
 
         #region 事件
 
@@ -453,7 +453,7 @@ namespace JALNELIO.API
                 if (isDone)
                 {
                     bool errOccurred;
-                    int ck = 0;
+                    int err = 0;
                     // The error code is read under its own lock, separately from the done flag. A
                     // reply landing between the two reads can pair a done flag with the previous
                     // code.
@@ -461,8 +461,8 @@ namespace JALNELIO.API
                     {
                         if (iErrCode.ContainsKey(nodeID))
                         {
-                            ck = iErrCode[nodeID];
-                            errOccurred = ck != 0;
+                            err = iErrCode[nodeID];
+                            errOccurred = err != 0;
                         }
                         else
                         {
@@ -471,14 +471,14 @@ namespace JALNELIO.API
                     }
                     if (errOccurred)
                     {
-                        // ck is first cast to the generic motor enum and then mapped per device
+                        // err is first cast to the generic motor enum and then mapped per device
                         // type, because the same number means different errors on different
                         // modules.
-                        e_MotorErrorCode errorCode = (e_MotorErrorCode)ck;
+                        e_MotorErrorCode errorCode = (e_MotorErrorCode)err;
                         switch (GetDeviceType(nodeID))
                         {
                             case DeviceTypeEnum.ADP:
-                                strDevice = ((e_ADPSOCONErrorCode)ck).ToString();
+                                strDevice = ((e_ADPSOCONErrorCode)err).ToString();
                                 break;
                             case DeviceTypeEnum.Claw:
                                 // On a clamp, the liquid-detect code is reported as a clamp
@@ -586,13 +586,13 @@ namespace JALNELIO.API
                     if (isDone)
                     {
                         bool errorOccurred;
-                        int ck = 0;
+                        int err = 0;
                         lock (this.iErrCode)
                         {
                             if (iErrCode.ContainsKey(nodeIDs[i]))
                             {
-                                ck = iErrCode[nodeIDs[i]];
-                                errorOccurred = ck != 0;
+                                err = iErrCode[nodeIDs[i]];
+                                errorOccurred = err != 0;
                             }
                             else
                             {
@@ -605,11 +605,11 @@ namespace JALNELIO.API
                         nCount++;
                         if (errorOccurred)
                         {
-                            e_MotorErrorCode errorCode = (e_MotorErrorCode)ck;
+                            e_MotorErrorCode errorCode = (e_MotorErrorCode)err;
                             switch (GetDeviceType(nodeIDs[i]))
                             {
                                 case DeviceTypeEnum.ADP:
-                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)ck);
+                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
                                     break;
                                 case DeviceTypeEnum.Claw:
                                     if (errorCode == e_MotorErrorCode.ERRCODE_LIQ_DET)
@@ -622,7 +622,7 @@ namespace JALNELIO.API
                                     }
                                     else
                                     {
-                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)ck);
+                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                     }
                                     break;
                                 case DeviceTypeEnum.SOCA:
@@ -634,31 +634,31 @@ namespace JALNELIO.API
                                             // it does not count as an error.
                                             if (!(errorCode == e_MotorErrorCode.ERRCODE_LIQ_DET))
                                             {
-                                                listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)ck);
+                                                listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                             }
                                             break;
                                         case eSubDeviceType.ADP_JALNELIO:
-                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)ck);
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
                                             break;
                                         case eSubDeviceType.ADP_Tecan:
                                         case eSubDeviceType.ADP_Hamilton:
-                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPErrorCode)ck);
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPErrorCode)err);
                                             break;
                                         default:
-                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SOCAErrCode)ck);
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SOCAErrCode)err);
                                             break;
                                     }
                                     break;
                                 case DeviceTypeEnum.SyringePump:
-                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SyringePumpErrorCode)ck);
+                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SyringePumpErrorCode)err);
                                     break;
                                 case DeviceTypeEnum.Normal:
-                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)ck);
+                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                     break;
                                 default:
                                     if (!(errorCode == e_MotorErrorCode.ERRCODE_LIQ_DET))
                                     {
-                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)ck);
+                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                     }
                                     break;
                             }

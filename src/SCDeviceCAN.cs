@@ -232,7 +232,7 @@ namespace JALNELIO.API
                         Thread.Sleep(5);
                         continue;
                     }
-                    RS482Cnt += serialPort.Read(RS485Buf, RS482Cnt, RS485Buf.Length - RS482Cnt);
+                    RS485Cnt += serialPort.Read(RS485Buf, RS485Cnt, RS485Buf.Length - RS485Cnt);
                 }
                 catch (Exception ex)
                 {
@@ -241,7 +241,7 @@ namespace JALNELIO.API
                     continue;
                 }
                 int tail;
-                while ((tail = Array.IndexOf(RS485Buf, SOCA_FRAME_TAIL, 0, RS482Cnt)) >= 0)
+                while ((tail = Array.IndexOf(RS485Buf, SOCA_FRAME_TAIL, 0, RS485Cnt)) >= 0)
                 {
                     int start = Array.LastIndexOf(RS485Buf, (byte)'/', tail);
                     int p = start + 1;
@@ -254,10 +254,10 @@ namespace JALNELIO.API
                     {
                         ParseAnswer(nodeID, RS485Buf[p], RS485Buf, p + 1, tail - p - 1);
                     }
-                    RS482Cnt -= tail + 1;
-                    Array.Copy(RS485Buf, tail + 1, RS485Buf, 0, RS482Cnt);
+                    RS485Cnt -= tail + 1;
+                    Array.Copy(RS485Buf, tail + 1, RS485Buf, 0, RS485Cnt);
                 }
-                if (RS482Cnt == RS485Buf.Length) RS482Cnt = 0;
+                if (RS485Cnt == RS485Buf.Length) RS485Cnt = 0;
             }
         }
 

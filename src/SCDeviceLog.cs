@@ -19,7 +19,7 @@ namespace JALNELIO.API
         /// <returns>正常返回0,否则返回驱动传送回去的错误号</returns>
         public int WaitACK(int nodeID, int timeout = 4000)
         {
-            int cmd = 0;
+            int ackID = 0;
             while (timeout > 0)
             {
                 timeout -= 10;
@@ -28,13 +28,13 @@ namespace JALNELIO.API
                 // counts.
                 if (bACKGotWithID.ContainsKey(nodeID) && bACKGotWithID[nodeID] > 0)
                 {
-                    cmd = bACKGotWithID[nodeID];
+                    ackID = bACKGotWithID[nodeID];
                     Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.DEBUG, "Got ACK");
                     break;
                 }
             }
-            if (cmd == 0) Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "ACK time out");
-            return cmd;
+            if (ackID == 0) Utility.WriteLogToFile(nodeID, MessageService.LOGLEVEL.ERROR, "ACK time out");
+            return ackID;
         }
 
         /// <summary>
@@ -295,16 +295,16 @@ namespace JALNELIO.API
         /// <summary>
         /// RS485下发指令
         /// </summary>
-        /// <param name="NodID"></param>
+        /// <param name="nodeID"></param>
         /// <param name="cmd"></param>
-        private void SendRS485Cmd(uint NodID, string cmd)
+        private void SendRS485Cmd(uint nodeID, string cmd)
         {
             try
             {
                 int p = 0;
                 byte checksum = 0x00;
                 byte[] sendRS485Buff = new byte[4096];
-                byte[] cmdIDAscii = Encoding.ASCII.GetBytes(string.Format(string.Format("{0}", NodID)));
+                byte[] cmdIDAscii = Encoding.ASCII.GetBytes(string.Format(string.Format("{0}", nodeID)));
                 byte[] cmdByte = Encoding.ASCII.GetBytes(cmd);
                 // Each RS485 frame starts with 0x2F ('/'), followed by the ASCII node ID and the
                 // command text.
@@ -332,7 +332,7 @@ namespace JALNELIO.API
                 {
                     builder.Append((item.ToString("X2") + " "));
                 }
-                string log = string.Format(string.Format("[{0}]T:{1}[RS485 NodID ={2}, cmd={3}]", System.DateTime.Now.ToString("hh:mm:ss.ffff"), builder.ToString(), NodID, cmd));
+                string log = string.Format(string.Format("[{0}]T:{1}[RS485 NodID ={2}, cmd={3}]", System.DateTime.Now.ToString("hh:mm:ss.ffff"), builder.ToString(), nodeID, cmd));
                 MessageService.WriteLogToFile(MessageService.LOGLEVEL.DEBUG, log);
             }
             catch (Exception ex)

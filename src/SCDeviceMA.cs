@@ -259,42 +259,42 @@ namespace JALNELIO.API
                 diffs[i - YFirst] = sum;
             }
 
-            string p = "";
-            float[] ds = new float[8];
+            string result = "";
+            float[] targets = new float[8];
             List<int> ids = new List<int>();
-            List<int> ids2 = new List<int>();
+            List<int> idsMovingBack = new List<int>();
             for (int i = YFirst; i <= YLast; i++)
             {
-                float p2 = distance + diffs[i - YFirst] + OffSetY[i - YFirst];
-                ds[i - YFirst] = p2;
+                float target = distance + diffs[i - YFirst] + OffSetY[i - YFirst];
+                targets[i - YFirst] = target;
 
-                if (p2 - curDistancesY[i - YFirst] >= 0)
+                if (target - curDistancesY[i - YFirst] >= 0)
                 {
                     ids.Add(i);
                 }
                 else
                 {
-                    ids2.Add(i);
+                    idsMovingBack.Add(i);
                 }
             }
 
             // Reversing puts the channels moving toward smaller positions in descending ID order,
             // so the channel nearest the others moves away first.
-            ids2.Reverse();
-            ids.AddRange(ids2);
+            idsMovingBack.Reverse();
+            ids.AddRange(idsMovingBack);
 
             for (int i = 0; i < ids.Count; i++)
             {
-                p = MoveY(ids[i], ds[ids[i] - YFirst], speed);
-                if (p != "") return p;
+                result = MoveY(ids[i], targets[ids[i] - YFirst], speed);
+                if (result != "") return result;
                 // A short pause between commands to successive Y nodes; the commands are sent one
                 // after another rather than all at once.
                 Thread.Sleep(10);
             }
             // Only returns once every Y channel reports done or an error; the position cache is
             // already updated by MoveY when each command was accepted.
-            p = WaitActionDoneByMult(nodeIDsY, 10000);
-            if (p != "") return p;
+            result = WaitActionDoneByMult(nodeIDsY, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -334,37 +334,37 @@ namespace JALNELIO.API
                 diffs[i - YFirst] = sum;
             }
 
-            string p = "";
-            float[] ds = new float[8];
+            string result = "";
+            float[] targets = new float[8];
             List<int> ids = new List<int>();
-            List<int> ids2 = new List<int>();
+            List<int> idsMovingBack = new List<int>();
             for (int i = YFirst; i <= YLast; i++)
             {
-                float p2 = yDistance + diffs[i - YFirst] + OffSetY[i - YFirst];
-                ds[i - YFirst] = p2;
+                float target = yDistance + diffs[i - YFirst] + OffSetY[i - YFirst];
+                targets[i - YFirst] = target;
 
-                if (p2 - curDistancesY[i - YFirst] >= 0)
+                if (target - curDistancesY[i - YFirst] >= 0)
                 {
                     ids.Add(i);
                 }
                 else
                 {
-                    ids2.Add(i);
+                    idsMovingBack.Add(i);
                 }
             }
 
-            ids2.Reverse();
-            ids.AddRange(ids2);
+            idsMovingBack.Reverse();
+            ids.AddRange(idsMovingBack);
 
             //先移动X
-            p = MoveX(xNodeID, xDistance, xSpeed, alarmSettings);
-            if (p != "") return p; 
+            result = MoveX(xNodeID, xDistance, xSpeed, alarmSettings);
+            if (result != "") return result; 
 
             //再移动Y
             for (int i = 0; i < ids.Count; i++)
             {
-                p = MoveY(ids[i], ds[ids[i] - YFirst], ySpeed);
-                if (p != "") return p;
+                result = MoveY(ids[i], targets[ids[i] - YFirst], ySpeed);
+                if (result != "") return result;
                 Thread.Sleep(10);
             }
 
@@ -372,8 +372,8 @@ namespace JALNELIO.API
             // Y channels through WaitActionDoneByMult.
             List<int> nodeIDs = nodeIDsY.ToList();
             nodeIDs.Add(xNodeID);
-            p = WaitActionDoneByMult(nodeIDs, 10000);
-            if (p != "") return p;
+            result = WaitActionDoneByMult(nodeIDs, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -401,17 +401,17 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string MoveZByMult(float distance, float speed = 350f)
         {
-            string p = "";
+            string result = "";
             for (int i = ZFirst; i <= ZLast; i++)
             {
                 // All Z channels share one height plus their own OffSetZ; each command is sent
                 // without waiting and they are waited on together below.
-                p = MoveZ(i, distance + OffSetZ[i - ZFirst], speed, false, false);
-                if (p != "") return p;
+                result = MoveZ(i, distance + OffSetZ[i - ZFirst], speed, false, false);
+                if (result != "") return result;
             }
 
-            p = WaitActionDone(nodeIDsZ, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsZ, 10000);
+            if (result != "") return result;
             return "";
         }
         /// <summary>
@@ -423,26 +423,26 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string GetDitiByMult(float distance, float speed = 100f, int GetMode = 0)
         {
-            string p = "";
+            string result = "";
             // In mode 0 the method returns without waiting for the Z axes to finish, so the caller
             // must wait before issuing the next Z move.
             if (GetMode == 0)
             {
                 for (int i = ZFirst; i <= ZLast; i++)
                 {
-                    p = GetDiTi(i, distance + OffSetZ[i - ZFirst], 10, speed, false, true, false);
-                    if (p != "") return p;
+                    result = GetDiTi(i, distance + OffSetZ[i - ZFirst], 10, speed, false, true, false);
+                    if (result != "") return result;
                 }
             }
             else
             {
                 for (int i = ZFirst; i <= ZLast; i++)
                 {
-                    p = GetDiTi(i, distance + OffSetZ[i - ZFirst], 10, speed, false, false, false);
-                    if (p != "") return p;
+                    result = GetDiTi(i, distance + OffSetZ[i - ZFirst], 10, speed, false, false, false);
+                    if (result != "") return result;
                 }
-                p = WaitActionDone(nodeIDsZ, 10000);
-                if (p != "") return p;
+                result = WaitActionDone(nodeIDsZ, 10000);
+                if (result != "") return result;
             }
             return "";
         }
@@ -462,20 +462,20 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string LiqDetByMult(float speedBymm, float liqSpeedBymm, float startBymm, float maxBymm, int sens, int type, int mode, int adpSuckSpeed = 300, int timeout = 0)
         {
-            string p = "";
+            string result = "";
             for (int i = ZFirst; i <= ZLast; i++)
             {
                 // A failure to send a command is returned at once. Z channel n is paired with SOPA
                 // channel n through the ID offset.
-                p = LiqDet(i, speedBymm, liqSpeedBymm, startBymm, maxBymm, sens, type, i - ZFirst + SopaFirst, adpSuckSpeed, mode, timeout);
-                if (p != "") return p;
+                result = LiqDet(i, speedBymm, liqSpeedBymm, startBymm, maxBymm, sens, type, i - ZFirst + SopaFirst, adpSuckSpeed, mode, timeout);
+                if (result != "") return result;
             }
             List<int> ids = nodeIDsZ.ToList();
             ids.AddRange(nodeIDsSopa);
             // Uses WaitActionDone rather than WaitActionDoneByMult, so the liquid-detection alarm
             // exclusion and the stop on first fault in WaitActionDoneByMult do not apply here.
-            p = WaitActionDone(ids, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(ids, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -495,18 +495,18 @@ namespace JALNELIO.API
         public string AspirateByMult(float aspirationVol, float speed = 5000, float startSpeed = 2000, float acceleration = 300000, bool ifFollowup = false, bool ifCheck = false,
             float followupSpeed = 10f, float followupDistance = 3f, bool ifMicroVol = false)
         {
-            string p = "";
+            string result = "";
             for (int i = SopaFirst; i <= SopaLast; i++)
             {
                 // Each channel's volume is corrected linearly: vol*ratio+offset. Example: vol 100,
                 // ratio 1.02, offset -0.5 gives 101.5. SopaRatio and SopaOffset must hold at least
                 // as many entries as there are channels.
-                p = AspirateWithZ(i, aspirationVol * sopaRatio[i - SopaFirst] + sopaOffset[i - SopaFirst], speed, startSpeed, acceleration, i - SopaFirst + ZFirst,
+                result = AspirateWithZ(i, aspirationVol * sopaRatio[i - SopaFirst] + sopaOffset[i - SopaFirst], speed, startSpeed, acceleration, i - SopaFirst + ZFirst,
                     ifFollowup, ifCheck, false, followupSpeed, followupDistance);
-                if (p != "") return p;
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsSopa, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsSopa, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -521,17 +521,17 @@ namespace JALNELIO.API
         public string DispenseByMult(float dispenseVol, float speed = 5000, float startSpeed = 2000, float acceleration = 300000, float suckbackVol = 0,
             float suckMaxSpeed = 9000, float suckCutSpeed = 7000, bool ifFollowup = false, float followupSpeed = 10f, float followupDistance = 3f)
         {
-            string p = "";
+            string result = "";
             for (int i = SopaFirst; i <= SopaLast; i++)
             {
                 // Unlike aspiration, dispense volume is not corrected by SopaRatio or SopaOffset,
                 // so every channel is sent the same volume.
-                p = DispenseWithZ(i, dispenseVol, speed, startSpeed, acceleration, suckbackVol, suckMaxSpeed, suckCutSpeed, 30, false, 0, i - SopaFirst + ZFirst,
+                result = DispenseWithZ(i, dispenseVol, speed, startSpeed, acceleration, suckbackVol, suckMaxSpeed, suckCutSpeed, 30, false, 0, i - SopaFirst + ZFirst,
                     ifFollowup, followupSpeed, followupDistance);
-                if (p != "") return p;
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsSopa, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsSopa, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -541,14 +541,14 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string DropDitiByMult()
         {
-            string p = "";
+            string result = "";
             for (int i = SopaFirst; i <= SopaLast; i++)
             {
-                p = DropDiti(i);
-                if (p != "") return p;
+                result = DropDiti(i);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsSopa, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsSopa, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -562,15 +562,15 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string SOPAResetByMult(float speed = 5000, float startSpeed = 2000, float acceleration = 300000, float retention = 0)
         {
-            string p = "";
+            string result = "";
             for (int i = SopaFirst; i <= SopaLast; i++)
             {
-                p = SOPAReset(i, speed, startSpeed, acceleration, retention);
-                if (p != "") return p;
+                result = SOPAReset(i, speed, startSpeed, acceleration, retention);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsSopa, 10000);
-            if (p != "") return p;
-            return p;
+            result = WaitActionDone(nodeIDsSopa, 10000);
+            if (result != "") return result;
+            return result;
         }
 
         /// <summary>
@@ -581,41 +581,41 @@ namespace JALNELIO.API
         public virtual string EnableTrackByMult(bool enable)
         {
             //先开Y，再下Z，防止被卡。
-            string p = "";
+            string result = "";
             for (int i = YFirst; i <= YLast; i++)
             {
-                p = EnableTrack(i, enable);
-                if (p != "") return p;
+                result = EnableTrack(i, enable);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsY, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsY, 10000);
+            if (result != "") return result;
             for (int i = ZFirst; i <= ZLast; i++)
             {
-                p = EnableTrack(i, enable);
-                if (p != "") return p;
+                result = EnableTrack(i, enable);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsZ, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsZ, 10000);
+            if (result != "") return result;
             return "";
         }
         public virtual string EnableTrackWithEncoderByMult(bool enable)
         {
             //先开Y，再下Z，防止被卡。
-            string p = "";
+            string result = "";
             for (int i = YFirst; i <= YLast; i++)
             {
-                p = EnableTrackWithEncoder(i, enable);
-                if (p != "") return p;
+                result = EnableTrackWithEncoder(i, enable);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsY, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsY, 10000);
+            if (result != "") return result;
             for (int i = ZFirst; i <= ZLast; i++)
             {
-                p = EnableTrackWithEncoder(i, enable);
-                if (p != "") return p;
+                result = EnableTrackWithEncoder(i, enable);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsZ, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsZ, 10000);
+            if (result != "") return result;
             return "";
         }
 
@@ -641,7 +641,7 @@ namespace JALNELIO.API
             float speedZ = 35, float startSpeedZ = 200, float accelerationZ = 50000, int startCurrentZ = 150, int holdCurrentZ = 20,
             int directionY = 1, int directionZ = 0, int toHomeModeY = 1, int toHomeModeZ = 1)
         {
-            string p = "";
+            string result = "";
             // Z axes are homed first and waited on for up to 30 s before any Y homing, so the tips
             // are raised before the channels move sideways.
             for (int i = ZFirst; i <= ZLast; i++)
@@ -649,7 +649,7 @@ namespace JALNELIO.API
                 if (toHomeModeZ == 0)
                 {
                     //轴向下走到原点，原点开关是一个枪头槽开关
-                    p = InitZ(i, speedZ, startSpeedZ, accelerationZ, startCurrentZ,
+                    result = InitZ(i, speedZ, startSpeedZ, accelerationZ, startCurrentZ,
                         holdCurrentZ, directionZ, false, true, false,64);
                 }
                 else
@@ -657,13 +657,13 @@ namespace JALNELIO.API
                     //软件初始化模式
                     int speed = (int)Math.Round(speedZ / GetPerMM(AxisTypeEnum.Z, i), 0);//换算成圈/秒*100
                     int startSpeed = (int)Math.Round(startSpeedZ / GetPerMM(AxisTypeEnum.Z, i), 0);//换算成圈/秒*100
-                    p = InitDevice(i, speed, startSpeed, startSpeed, (int)accelerationZ, startCurrentZ,
+                    result = InitDevice(i, speed, startSpeed, startSpeed, (int)accelerationZ, startCurrentZ,
                         startCurrentZ, holdCurrentZ, directionZ, false, true, false, false, startCurrentZ, 0, true, 64,0);
                 }
-                if (p != "") return string.Format("{0}:{1}", i, p);
+                if (result != "") return string.Format("{0}:{1}", i, result);
             }
-            p = WaitActionDone(nodeIDsZ, 30000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsZ, 30000);
+            if (result != "") return result;
 
             // Before software homing, each Y channel is pushed toward the home direction in turn
             // with a starting current reduced by 10 per channel (200, 190, 180, ...), each waited
@@ -674,7 +674,7 @@ namespace JALNELIO.API
                 int startCurrent = 200;
                 for (int i = YFirst; i <= YLast; i++)
                 {
-                    p = SendCommandStrings(i, string.Format("d{0}]2H100A{1}E", directionY, startCurrent));
+                    result = SendCommandStrings(i, string.Format("d{0}]2H100A{1}E", directionY, startCurrent));
                     WaitActionDone(i, 10000);
 
                     startCurrent -= 10;
@@ -686,7 +686,7 @@ namespace JALNELIO.API
                 if (toHomeModeY == 0)
                 {
                     //轴向下走到原点，原点开关是一个枪头槽开关
-                    p = InitY(i, speedY,  startSpeedY, accelerationY, startCurrentY,
+                    result = InitY(i, speedY,  startSpeedY, accelerationY, startCurrentY,
                         holdCurrentY, directionY, false, 60, true, false,64);
                 }
                 else
@@ -695,14 +695,14 @@ namespace JALNELIO.API
                     //软件初始化模式
                     int speed = (int)Math.Round(speedY / GetPerMM(AxisTypeEnum.Y, i), 0);//换算成圈/秒*100
                     int startSpeed = (int)Math.Round(startSpeedY / GetPerMM(AxisTypeEnum.Y, i), 0);//换算成圈/秒*100
-                    p = InitDevice(i, speed, startSpeed, startSpeed, (int)accelerationY, startCurrentY,
+                    result = InitDevice(i, speed, startSpeed, startSpeed, (int)accelerationY, startCurrentY,
                         startCurrentY, holdCurrentY, directionY, false, true, false, false, 0, 0, true,64,0);
                 }
-                if (p != "") return p;
+                if (result != "") return result;
                 System.Threading.Thread.Sleep(50);
             }
-            p = WaitActionDoneByMult(nodeIDsY, 10000);
-            if (p != "") return p;
+            result = WaitActionDoneByMult(nodeIDsY, 10000);
+            if (result != "") return result;
             // After homing every channel's position cache is set to 0 so the move ordering in
             // MoveYByUnspaceMult starts from the true position.
             for (int i = YFirst; i <= YLast; i++)
@@ -716,13 +716,13 @@ namespace JALNELIO.API
             // treats as distance 0 for that channel.
             for (int i = YFirst; i <= YLast; i++)
             {
-                p = MoveY(i, OffSetY[i - YFirst], 250);
-                if (p != "") return p;
+                result = MoveY(i, OffSetY[i - YFirst], 250);
+                if (result != "") return result;
                 Thread.Sleep(10);
             }
-            p = WaitActionDone(nodeIDsY, 10000);
-            if (p != "") return p;
-            return p;
+            result = WaitActionDone(nodeIDsY, 10000);
+            if (result != "") return result;
+            return result;
         }
 
         /// <summary>
@@ -732,28 +732,28 @@ namespace JALNELIO.API
         /// <returns></returns>
         public string InitAllSOPA(float maxVolume = 1000)
         {
-            string p = "";
+            string result = "";
             for (int i = SopaFirst; i <= SopaLast; i++)
             {
-                p = InitSOPA(i, maxVolume);
-                if (p != "") return p;
+                result = InitSOPA(i, maxVolume);
+                if (result != "") return result;
             }
-            p = WaitActionDone(nodeIDsSopa, 10000);
-            if (p != "") return p;
+            result = WaitActionDone(nodeIDsSopa, 10000);
+            if (result != "") return result;
             return "";
         }
 
         public override string MoveY(int nodeID, float distance, float speed = 250)
         {
-            string p = base.MoveY(nodeID, distance, speed);
-            if (p == "")
+            string result = base.MoveY(nodeID, distance, speed);
+            if (result == "")
             {
                 // The cache is only updated for IDs within this head's Y range and only when the
                 // command was accepted; it records the commanded target, not a measured position.
                 if (nodeID >= YFirst && nodeID <= YLast)
                     curDistancesY[nodeID - YFirst] = distance;
             }
-            return p;
+            return result;
         }
 
 
@@ -774,14 +774,14 @@ namespace JALNELIO.API
             }
             else
             {
-                string str = "";
+                string listErrorCode = "";
                 // Ensures Stop is called at most once per wait, on the first real motor fault, for
                 // all listed axes.
                 bool ifstopped = false;  //某个轴报警运行之后，同步轴是否停止运动          急停报警应该先停止，走本枪头流程               
                 while (timeout > 0)
                 {
-                    int num = 0;
-                    str = "";
+                    int nCount = 0;
+                    listErrorCode = "";
                     for (int i = 0; i < nodeIDs.Count; i++)
                     {
                         bool actionDone = false;
@@ -809,20 +809,20 @@ namespace JALNELIO.API
                             // A node that has finished counts toward completion whether or not it
                             // reported an error; errors are collected into the returned string
                             // instead.
-                            num++;
+                            nCount++;
                             if (iserr)
                             {
                                 //因为Claw和SOCA_Z都归类到Motor中，所以需要判断是不是Claw，是的话进行类型转换
-                                e_MotorErrorCode err2 = (e_MotorErrorCode)err;
+                                e_MotorErrorCode errorCode = (e_MotorErrorCode)err;
                                 switch (GetDeviceType(nodeIDs[i]))
                                 {
                                     case DeviceTypeEnum.Motor:
                                         // Liquid-detection alarms from motors are not treated as
                                         // errors here, so a Z stopping at the liquid surface does
                                         // not abort the group.
-                                        if (err2 != e_MotorErrorCode.ERRCODE_LIQ_DET)//排除液面检测报警
+                                        if (errorCode != e_MotorErrorCode.ERRCODE_LIQ_DET)//排除液面检测报警
                                         {
-                                            str += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                             if (!ifstopped)
                                             {
                                                 Stop(nodeIDs);
@@ -832,48 +832,48 @@ namespace JALNELIO.API
                                         break;
 
                                     case DeviceTypeEnum.ADP:
-                                        str += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
+                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
                                         break;
                                     case DeviceTypeEnum.Claw:
-                                        if (err2 == e_MotorErrorCode.ERRCODE_LIQ_DET)
+                                        if (errorCode == e_MotorErrorCode.ERRCODE_LIQ_DET)
                                         {
                                             // For clamps, the motor's liquid-detection code and
                                             // command-failure code are reported as clamp-failed
                                             // and release-failed respectively.
-                                            str += string.Format("{0}:{1},", nodeIDs[i], e_ClampErrorCode.ERRCODE_CLAMP_FAILED);//将夹爪液面检测报警改为夹紧失败
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], e_ClampErrorCode.ERRCODE_CLAMP_FAILED);//将夹爪液面检测报警改为夹紧失败
                                         }
-                                        else if (err2 == e_MotorErrorCode.ERRCODE_CMD_FAILED)
+                                        else if (errorCode == e_MotorErrorCode.ERRCODE_CMD_FAILED)
                                         {
-                                            str += string.Format("{0}:{1},", nodeIDs[i], e_ClampErrorCode.ERRCODE_RELEASE_FAILED);//将夹爪命令失败报警改为松开失败
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], e_ClampErrorCode.ERRCODE_RELEASE_FAILED);//将夹爪命令失败报警改为松开失败
                                         }
                                         else
                                         {
-                                            str += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
+                                            listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                         }
                                         break;
                                     case DeviceTypeEnum.SOCA:
                                         switch (subDeviceType[nodeIDs[i]])
                                         {
                                             case eSubDeviceType.ZAxis:
-                                                if (err2 != e_MotorErrorCode.ERRCODE_LIQ_DET)
+                                                if (errorCode != e_MotorErrorCode.ERRCODE_LIQ_DET)
                                                 {
-                                                    str += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
+                                                    listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_MotorErrorCode)err);
                                                 }
                                                 break;
                                             case eSubDeviceType.ADP_JALNELIO:
-                                                str += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
+                                                listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPSOCONErrorCode)err);
                                                 break;
                                             case eSubDeviceType.ADP_Tecan:
                                             case eSubDeviceType.ADP_Hamilton:
-                                                str += string.Format("{0}:{1},", nodeIDs[i], (e_ADPErrorCode)err);
+                                                listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_ADPErrorCode)err);
                                                 break;
                                             default:
-                                                str += string.Format("{0}:{1},", nodeIDs[i], (e_SOCAErrCode)err);
+                                                listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SOCAErrCode)err);
                                                 break;
                                         }
                                         break;
                                     case DeviceTypeEnum.SyringePump:
-                                        str += string.Format("{0}:{1},", nodeIDs[i], (e_SyringePumpErrorCode)err);
+                                        listErrorCode += string.Format("{0}:{1},", nodeIDs[i], (e_SyringePumpErrorCode)err);
                                         break;
                                 }
                             }
@@ -881,7 +881,7 @@ namespace JALNELIO.API
                     }
                     // Returns as soon as every node is done; the string is empty only when no node
                     // reported an error.
-                    if (num == nodeIDs.Count) return str;
+                    if (nCount == nodeIDs.Count) return listErrorCode;
 
                     // Polls every 5 ms, so the timeout is counted down by the sleeps and ignores
                     // time spent in the loop body.
@@ -896,12 +896,12 @@ namespace JALNELIO.API
                     {
                         if (!bActionDone.ContainsKey(nodeIDs[i]) || bActionDone[nodeIDs[i]] == false)
                         {
-                            str += string.Format("{0}:time out,", nodeIDs[i]);
+                            listErrorCode += string.Format("{0}:time out,", nodeIDs[i]);
                         }
                     }
                 }
-                MessageService.WriteLogToFile(MessageService.LOGLEVEL.ERROR, str);
-                return str;
+                MessageService.WriteLogToFile(MessageService.LOGLEVEL.ERROR, listErrorCode);
+                return listErrorCode;
             }
         }
     }

@@ -331,28 +331,28 @@ namespace JALNELIO.API
         /// <summary>
         /// 检查SOCA节点是否应答
         /// </summary>
-        public int CheckNodeSOCA(int noteID)
+        public int CheckNodeSOCA(int nodeID)
         {
             if (IfDebug) return 0;
             // Node IDs of 0 or less are not probed and return 0.
-            if (noteID <= 0) return 0;
-            SendCommandStringsBySOCA(noteID, "", false, false);
+            if (nodeID <= 0) return 0;
+            SendCommandStringsBySOCA(nodeID, "", false, false);
             // The short 80 ms wait keeps the probe fast; it relies on ACKs from the node.
-            int result = WaitACK(noteID, 80);
+            int result = WaitACK(nodeID, 80);
             return result;
         }
 
         /// <summary>
         /// SOCA查询
         /// </summary>
-        public string QueryValueSOCA(int noteID, string strCmd)
+        public string QueryValueSOCA(int nodeID, string strCmd)
         {
             if (IfDebug) return "0";
-            string result = SendCommandStringsBySOCA(noteID, strCmd, false, false);
+            string result = SendCommandStringsBySOCA(nodeID, strCmd, false, false);
             if (result != "") return result;
-            result = WaitActionDone(noteID, 10000);
+            result = WaitActionDone(nodeID, 10000);
             if (result != "") return result;
-            return (string)ResponseQueryValue[noteID];
+            return (string)ResponseQueryValue[nodeID];
         }
 
         private string ADPResetSOCA(int nodeID, float speed = 5000, float startSpeed = 2000, float acceleration = 300000, float retention = 0, bool ifFollowup = false, float followupSpeed = 10, float followupDistance = 3, int timeout = 0)
@@ -787,15 +787,15 @@ namespace JALNELIO.API
         /// <summary>
         /// 查询SOCA的Z轴脉冲位置
         /// </summary>
-        private int QueryValueZ(int noteID)
+        private int QueryValueZ(int nodeID)
         {
             int result = 0;
-            SendCommandStringsBySOCA(noteID, "0/3Qm18", false, false);
-            WaitActionDone(noteID, 10000);
+            SendCommandStringsBySOCA(nodeID, "0/3Qm18", false, false);
+            WaitActionDone(nodeID, 10000);
             // Throws on a node with no stored reply. An empty reply gives 0.
-            if ((string)ResponseQueryValue[noteID] != "")
+            if ((string)ResponseQueryValue[nodeID] != "")
             {
-                result = int.Parse((string)ResponseQueryValue[noteID]);
+                result = int.Parse((string)ResponseQueryValue[nodeID]);
             }
             return result;
         }

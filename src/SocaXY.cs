@@ -51,7 +51,7 @@ namespace JALNELIO.API
         /// <summary>
         /// 由于底层开关定义所限,X1,X2,Y3,Y4设为0, 一个板4个9491开关 X1,X2,Z1,Z2 
         /// </summary>
-        private static readonly Dictionary<int, int> OpSuatu = new Dictionary<int, int>();
+        private static readonly Dictionary<int, int> OpStatus = new Dictionary<int, int>();
         /// <summary>
         /// 是否完成移动等动作. key=NodeID
         /// </summary>
@@ -173,12 +173,12 @@ namespace JALNELIO.API
                     followupIndex = Math.Min(followupIndex, maxIndex - currentIndex);
                     if (followupIndex < 0) followupIndex = 0;
                 }
-                int fs = (int)Math.Round(followupSpeed / PerMMZ);
+                int followSpeedByStep = (int)Math.Round(followupSpeed / PerMMZ);
                 // The brackets group a pump aspirate (/2) and a Z follow-up move (/1) in one
                 // command string. This branch uses a fixed acceleration of 30000 and ignores the
                 // acceleration parameter, and speed values are sent unconverted and unrounded.
                 b = SendCommandStringsBySOCA(nodeID, string.Format("1{0}(/2a30000s{1}b{2}c{3}f{4}P{5:0.000}f0E/1s{6}R{7}E)",
-                    timeout > 0 ? $"/3T{timeout}" : "", speed, startSpeed, startSpeed, ifCheck ? 1 : 0, aspirationVol, fs, followupIndex));
+                    timeout > 0 ? $"/3T{timeout}" : "", speed, startSpeed, startSpeed, ifCheck ? 1 : 0, aspirationVol, followSpeedByStep, followupIndex));
             }
             else//常规，可超过30液
             {
@@ -230,13 +230,13 @@ namespace JALNELIO.API
                     followupIndex = Math.Min(followupIndex, maxIndex - currentIndex);
                     if (followupIndex < 0) followupIndex = 0;
                 }
-                int fs = (int)Math.Round(followupSpeed / PerMMZ);
+                int followSpeedByStep = (int)Math.Round(followupSpeed / PerMMZ);
 
                 // The Z axis current is set to momentCurrent for the follow-up move and then put
                 // back to WorkCurrent/10 (140 with the default 1400) in the same command before
                 // the pump runs.
                 b = SendCommandStringsBySOCA(nodeID, string.Format("1{0}(/1>40={1}s{2}R{3}>{4}={5}E/2a{6}s{7}b{8}c{9}f{10}P{11:0.000}f0E)",
-                    timeout > 0 ? $"/3T{timeout}" : "", momentCurrent, fs, followupIndex, conf.WorkCurrent / 10, conf.WorkCurrent / 10,
+                    timeout > 0 ? $"/3T{timeout}" : "", momentCurrent, followSpeedByStep, followupIndex, conf.WorkCurrent / 10, conf.WorkCurrent / 10,
                     acceleration, speed, startSpeed, startSpeed, ifCheck ? 1 : 0, aspirationVol));
             }
             else//常规，可超过30液
@@ -460,9 +460,9 @@ namespace JALNELIO.API
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
             }
 
-            var ip = (int)Math.Round(posBymm / PerMMZ);
-            // checkPos is 10 mm above the pickup depth: after pressing down to ip the arm rises to
-            // checkPos. The multi-node overload below uses 20 mm and never moves to it.
+            var posByStep = (int)Math.Round(posBymm / PerMMZ);
+            // checkPos is 10 mm above the pickup depth: after pressing down to posByStep the arm rises
+            // to checkPos. The multi-node overload below uses 20 mm and never moves to it.
             var checkPos = (int)Math.Round((posBymm - 10) / PerMMZ);
             var speed = (int)Math.Round(speedBymm / PerMMZ);
 
@@ -470,7 +470,7 @@ namespace JALNELIO.API
             b = SendCommandStringsBySOCA(nodeID,
                 string.Format("1/1O1K0b50c50a{0}s{1}A{2}A{3}O0K1E",
                 acceleration,
-                speed, ip, checkPos));
+                speed, posByStep, checkPos));
 
             if (!b)
             {
@@ -516,8 +516,8 @@ namespace JALNELIO.API
             {
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
             }
-            var ip = (int)Math.Round(posBymm / PerMMZ);
-            // Not part of the command sent below; each node only moves to ip.
+            var posByStep = (int)Math.Round(posBymm / PerMMZ);
+            // Not part of the command sent below; each node only moves to posByStep.
             var checkPos = (int)Math.Round((posBymm - 20) / PerMMZ);
             var speed = (int)Math.Round(speedBymm / PerMMZ);
 
@@ -525,7 +525,7 @@ namespace JALNELIO.API
             // node in the same order, with "" meaning the send worked.
             for (int i = 0; i < nodeIDs.Count; i++)
             {
-                b = SendCommandStringsBySOCA(nodeIDs[i], string.Format("1/1b50c50a{2}s{0}O1K0A{1}s{0}O0K1E", speed, ip, acceleration));
+                b = SendCommandStringsBySOCA(nodeIDs[i], string.Format("1/1b50c50a{2}s{0}O1K0A{1}s{0}O0K1E", speed, posByStep, acceleration));
                 if (b)
                 {
                     strErr.Add($"");
@@ -751,18 +751,18 @@ namespace JALNELIO.API
 
         }
 
-        private int QueryValueZ(int noteID)
+        private int QueryValueZ(int nodeID)
         {
             int iReturn = 0;
             // Clears the old reply and ACK so that a missing reply gives 0 rather than an earlier
             // position.
-            ResponseQueryValue[noteID] = "";
-            bACKGotWithID[noteID] = 0;
-            SendCommandStringsBySOCA(noteID, string.Format("0/3Qm27"), false);
-            WaitActionDone(noteID, 10000);
-            if ((string)ResponseQueryValue[noteID] != "")
+            ResponseQueryValue[nodeID] = "";
+            bACKGotWithID[nodeID] = 0;
+            SendCommandStringsBySOCA(nodeID, string.Format("0/3Qm27"), false);
+            WaitActionDone(nodeID, 10000);
+            if ((string)ResponseQueryValue[nodeID] != "")
             {
-                iReturn = int.Parse((string)ResponseQueryValue[noteID]);
+                iReturn = int.Parse((string)ResponseQueryValue[nodeID]);
             }
             return iReturn;
         }
@@ -920,18 +920,18 @@ namespace JALNELIO.API
             {
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
             }
-            int ipBegin = (int)Math.Round(startPos / PerMMZ);
-            int ipEnd = (int)Math.Round(maxPos / PerMMZ);
+            int posStartStep = (int)Math.Round(startPos / PerMMZ);
+            int posMaxStep = (int)Math.Round(maxPos / PerMMZ);
             // The fast approach to startPos uses conf.MaxSpeedBymm, which MoveZ overwrites with
             // its last speed; the search from startPos to maxPos uses mmSpeedDet.
-            int iSpeedDet = (int)Math.Round(conf.MaxSpeedBymm / PerMMZ);
-            int iSpeedDet2 = (int)Math.Round(mmSpeedDet / PerMMZ);
+            int maxSpeedByStep = (int)Math.Round(conf.MaxSpeedBymm / PerMMZ);
+            int detSpeedByStep = (int)Math.Round(mmSpeedDet / PerMMZ);
             // Values of 1 or less are reset to 10 s. The pump detection window is (timeout - 1) *
             // 1000 ms, e.g. 10 gives 9000 ms, so it ends before the overall timeout.
             if (timeout <= 1) timeout = 10;
 
             b = SendCommandStringsBySOCA(nodeID,
-                $"1(/3T{timeout}/1b50c50a60000s{iSpeedDet}A{ipBegin}F1s{iSpeedDet2}A{ipEnd}F0E/2G{(silence ? "1" : "0")}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
+                $"1(/3T{timeout}/1b50c50a60000s{maxSpeedByStep}A{posStartStep}F1s{detSpeedByStep}A{posMaxStep}F0E/2G{(silence ? "1" : "0")}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
@@ -952,13 +952,13 @@ namespace JALNELIO.API
             {
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
             }
-            int ipBegin = (int)Math.Round(startPos / PerMMZ);
-            int ipEnd = (int)Math.Round(maxPos / PerMMZ);
-            int iSpeedDet = (int)Math.Round(conf.MaxSpeedBymm / PerMMZ);
-            int iSpeedDet2 = (int)Math.Round(mmSpeedDet / PerMMZ);
+            int posStartStep = (int)Math.Round(startPos / PerMMZ);
+            int posMaxStep = (int)Math.Round(maxPos / PerMMZ);
+            int maxSpeedByStep = (int)Math.Round(conf.MaxSpeedBymm / PerMMZ);
+            int detSpeedByStep = (int)Math.Round(mmSpeedDet / PerMMZ);
             if (timeout <= 1) timeout = 10;
             b = SendCommandStringsBySOCA(nodeID,
-                $"1(/3T{timeout}S/1b50c50a60000s{iSpeedDet}A{ipBegin}>40={momentCurrent}F1s{iSpeedDet2}A{ipEnd}F0>{conf.WorkCurrent / 10}={conf.WorkCurrent / 10}E/2G{(int)LiqMode}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
+                $"1(/3T{timeout}S/1b50c50a60000s{maxSpeedByStep}A{posStartStep}>40={momentCurrent}F1s{detSpeedByStep}A{posMaxStep}F0>{conf.WorkCurrent / 10}={conf.WorkCurrent / 10}E/2G{(int)LiqMode}#{(timeout - 1) * 1000}k{ADPSuckSpeed}m{(int)pcd}L{liqDetSens}E)");
             int isTimeOut = WaitACK(nodeID);
             if ((isTimeOut == 0) || (!b))
             {
@@ -1020,9 +1020,9 @@ namespace JALNELIO.API
             if (value > GetMaxTripZ(nodeID))
                 return e_MotorErrorCode.ERRCODE_OVERLIMIT_D.ToString();
 
-            int ip = (int)Math.Round(value / PerMMZ);
+            int posByStep = (int)Math.Round(value / PerMMZ);
             int speed = (int)Math.Round(speedBymm / PerMMZ);
-            string cmd = $"1/1b50c50a{acceleration}s{speed}A{ip}E";
+            string cmd = $"1/1b50c50a{acceleration}s{speed}A{posByStep}E";
             // Does not wait for an ACK; a returned "" only means the send call succeeded, so
             // callers must use WaitActionDone to learn when the move ends.
             bool b = SendCommandStringsBySOCA(nodeID, cmd, false);
@@ -1044,9 +1044,9 @@ namespace JALNELIO.API
             if (value > GetMaxTripZ(nodeID))
                 return e_MotorErrorCode.ERRCODE_OVERLIMIT_D.ToString();
 
-            int ip = (int)Math.Round(value / PerMMZ);
+            int posByStep = (int)Math.Round(value / PerMMZ);
             int speed = (int)Math.Round(speedBymm / PerMMZ);
-            string cmd = $"1/1K1b50c50a{acceleration}s{speed}A{ip}E";
+            string cmd = $"1/1K1b50c50a{acceleration}s{speed}A{posByStep}E";
             bool b = SendCommandStringsBySOCA(nodeID, cmd, false);
             if (b)
             {
@@ -1318,14 +1318,14 @@ namespace JALNELIO.API
 
         #region --无连接查询--
 
-        public int CheckNode(int noteID)
+        public int CheckNode(int nodeID)
         {
-            if (noteID <= 0) return 0;
+            if (nodeID <= 0) return 0;
             // An empty command is used only to get an ACK back; the 80 ms wait keeps scanning
             // fast, and 0 means no node answered.
-            SendCommandStringsBySOCA(noteID, "");
+            SendCommandStringsBySOCA(nodeID, "");
             int timeoutMs = 80;
-            int i = WaitACK(noteID, timeoutMs);
+            int i = WaitACK(nodeID, timeoutMs);
             return i;
         }
 
