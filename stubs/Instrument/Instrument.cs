@@ -1,5 +1,5 @@
 // Stand-in for the instrument (a device, not rebuilt here): the CAN-Ethernet gateway, the modules
-// on its CAN bus and an RS485 line, speaking the formats of shared/PROTOCOL.md. Plain behaviour:
+// on its CAN bus and an RS485 line, speaking the library's wire formats. Plain behaviour:
 // every command gets its ACK and then its completion at once, and each node keeps the values its
 // commands set and the position its moves reach.
 using System;

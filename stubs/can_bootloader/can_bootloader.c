@@ -1,8 +1,8 @@
 /*
  * Stand-in for can_bootloader, the native driver of the USB-CAN adapter (a device, not rebuilt
  * here). It links to the instrument stand-in (stubs/Instrument) over TCP on 127.0.0.1, port
- * 20000 + PortNum or the port in CAN_BOOTLOADER_PORT, with the gateway's 13-byte frames
- * (shared/PROTOCOL.md), and hands every received frame to the callback as a CAN_msg*.
+ * 20000 + PortNum or the port in CAN_BOOTLOADER_PORT, with the gateway's 13-byte frames,
+ * and hands every received frame to the callback as a CAN_msg*.
  * The bootloader calls answer as an adapter with one node (address 1) would.
  */
 #include <arpa/inet.h>

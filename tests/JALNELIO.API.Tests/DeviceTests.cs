@@ -6,7 +6,7 @@ using static JALNELIO.API.Utility;
 namespace JALNELIO.API.Tests
 {
     /// <summary>
-    /// Device-protocol jobs through SCDevice as a caller uses it (jobs 1, 2, 4 to 10, 16).
+    /// Device-protocol calls through SCDevice as a caller uses it.
     /// </summary>
     [Collection("USB")]
     public class DeviceTests

@@ -9,7 +9,7 @@ using static JALNELIO.API.Utility;
 namespace JALNELIO.API.Tests
 {
     /// <summary>
-    /// Modules, inputs, events, node registration and error texts, and the log (jobs 7 to 10, 16).
+    /// Modules, inputs, events, node registration and error texts, and the log.
     /// </summary>
     [Collection("USB")]
     public class ModuleTests

@@ -6,7 +6,7 @@ using static JALNELIO.API.Utility;
 namespace JALNELIO.API.Tests
 {
     /// <summary>
-    /// The multi-channel head, SCDeviceMA, with 4 and 8 channels (job 13).
+    /// The multi-channel head, SCDeviceMA, with 4 and 8 channels.
     /// </summary>
     [Collection("USB")]
     public class MultiChannelTests

@@ -6,8 +6,7 @@ using static JALNELIO.API.Utility;
 namespace JALNELIO.API.Tests
 {
     /// <summary>
-    /// The syringe pump (TECAN), the RS485 link and the firmware update through the adapter
-    /// (jobs 3, 11 and 15).
+    /// The syringe pump (TECAN), the RS485 link and the firmware update through the adapter.
     /// </summary>
     [Collection("USB")]
     public class PumpRs485FirmwareTests

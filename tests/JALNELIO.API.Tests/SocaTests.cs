@@ -7,7 +7,7 @@ using static JALNELIO.API.Utility;
 namespace JALNELIO.API.Tests
 {
     /// <summary>
-    /// SOCA modules through SCDevice and through the older SocaXY class (jobs 12 and 14).
+    /// SOCA modules through SCDevice and through the older SocaXY class.
     /// </summary>
     [Collection("USB")]
     public class SocaTests
