@@ -62,9 +62,9 @@ namespace JALNELIO.API
             {
                 iErrCode[nodeID] = 0;
             }
-            // 86 is the version-query command byte. Flags are reset first so that WaitActionDone
-            // waits for this reply.
-            msg.Data[0] = 86;
+            // The version query is one sub-command byte. Flags are reset first so that
+            // WaitActionDone waits for this reply.
+            msg.Data[0] = (byte)eCANSUBCMD.CAN_SUBCMD_GETVERSION;
             msg.len = 1;
             // Device-protocol ID: node shifted left by 3, frame type 0.
             msg.id = (uint)(nodeID << 3);

@@ -117,8 +117,8 @@ namespace JALNELIO.API
                 e_TECANFrameType frameType = (e_TECANFrameType)GetFrameType(ProtocolTypeEnum.TECAN, (int)msg.id);
                 int dir = ((int)msg.id & 0x0400) >> 10;
 
-                // Only frames with bit 10 set (direction 1) are processed.
-                if (dir != 1) return;
+                // Only frames with bit 10 set (device to host) are processed.
+                if (dir != (int)e_TECANMsgDir.TECANMsgDir_Device2Host) return;
                 switch (frameType)
                 {
                     case e_TECANFrameType.TECANFT_Action:
