@@ -462,7 +462,7 @@ namespace JALNELIO.API
 
             var posByStep = (int)Math.Round(posBymm / PerMMZ);
             // checkPos is 10 mm above the pickup depth: after pressing down to posByStep the arm rises
-            // to checkPos. The multi-node overload below uses 20 mm and never moves to it.
+            // to checkPos. The multi-node overload below only moves each node to posByStep.
             var checkPos = (int)Math.Round((posBymm - 10) / PerMMZ);
             var speed = (int)Math.Round(speedBymm / PerMMZ);
 
@@ -517,8 +517,6 @@ namespace JALNELIO.API
                 return e_SOCAErrCode.SOCA_Parameter_Wrong.ToString();
             }
             var posByStep = (int)Math.Round(posBymm / PerMMZ);
-            // Not part of the command sent below; each node only moves to posByStep.
-            var checkPos = (int)Math.Round((posBymm - 20) / PerMMZ);
             var speed = (int)Math.Round(speedBymm / PerMMZ);
 
             // Commands go to all nodes first so they move together; strErr keeps one entry per
